@@ -77,6 +77,45 @@ internal static class BikeLights
         return [.. found];
     }
 
+    // Follow the native light controller with beams at the custom lamps; a model without lenses gets no state.
+    internal static void Configure(LandVehicle vehicle, BikeSpec spec, Transform model)
+    {
+        var heads = FindLenses(model, "Custom_Light");
+        var tails = FindLenses(model, "Custom_TailLight");
+        var controller = vehicle.lights;
+        if (heads.Length == 0 && tails.Length == 0 || controller == null) return;
+        var beams = new List<OptimizedLight>();
+        int[] sides = spec.MotorcycleStyle == MotorcycleGeometry.Style.Sport ? [-1, 1] : [0];
+        foreach (var lens in heads)
+            foreach (int side in sides)
+            {
+                var beam = Place("BikeHeadBeam", lens, BikeLightPolicy.HeadAnchor(lens.Vertices, side), model);
+                beam.range = BikeLightPolicy.HeadlightDistance;
+                beams.Add(beam.gameObject.AddComponent(Il2CppInterop.Runtime.Il2CppType.Of<OptimizedLight>()).Cast<OptimizedLight>());
+            }
+        Light rear = null!;
+        if (tails.Length > 0)
+        {
+            rear = Place("BikeTailLight", tails[0], BikeLightPolicy.RearAnchor(tails[0].Vertices), model);
+            rear.color = new(1f, 0.025f, 0.025f);
+            rear.range = BikeLightPolicy.TailLightDistance;
+        }
+        var state = new State { Vehicle = vehicle, Controller = controller, Model = model, Heads = heads, Tails = tails, Beams = [.. beams], Rear = rear };
+        states[vehicle.GetInstanceID()] = state;
+        controllers[controller.GetInstanceID()] = state;
+        Resync(vehicle);
+    }
+
+    // A light at a lens anchor, on the lens' assembly so it turns with the handlebar, shining forward.
+    private static Light Place(string name, Lens lens, Vector3 anchor, Transform model)
+    {
+        var light = new GameObject(name).AddComponent(Il2CppInterop.Runtime.Il2CppType.Of<Light>()).Cast<Light>();
+        light.transform.SetParent(lens.Assembly, false);
+        light.transform.position = lens.Renderer.transform.TransformPoint(Convert(anchor));
+        light.transform.rotation = UnityEngine.Quaternion.LookRotation(model.forward, model.up);
+        return light;
+    }
+
     private static void AfterNativeVisuals(VehicleLights __instance)
     {
         try

@@ -5,6 +5,9 @@ using Il2CppScheduleOne.Vehicles;
 using MelonLoader;
 using UnityEngine;
 
+[assembly: MelonInfo(typeof(ScheduleIBikePack.BikePackMod), "Motorcycle Pack", "0.1.15", "Motorcycle Pack")]
+[assembly: MelonGame(null, "Schedule I")]
+
 namespace ScheduleIBikePack;
 
 public sealed class BikePackMod : MelonMod

@@ -497,7 +497,7 @@ namespace ScheduleIBikePack {
             var drive = BikeHandling.Calculate(
                 throttle, forward, rig.Spec.TopSpeed, controlsMotorcycle, brake);
             if (!BikeFuelCompatibility.AllowPropulsion(vehicle))
-                drive.Throttle = 0f;
+                drive = drive with { Throttle = 0f };
             var buttonBrake = drive.Brake;
             rig.BrakeEffort = BikeHandling.ApproachBrake(rig.BrakeEffort, buttonBrake, Time.fixedDeltaTime);
             vehicle.SetIsBraking(buttonBrake);

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using MelonLoader;
 using UnityEngine;
 using UnityEngine.Rendering;
+using Object = UnityEngine.Object;
 
 namespace ScheduleIBikePack;
 

@@ -2,6 +2,8 @@ using System;
 
 namespace ScheduleIBikePack;
 
+internal enum BikePaymentKind { Online, Cash }
+
 internal static class BikePurchasePolicy
 {
     public static bool CanAfford(float balance, float price) =>
