@@ -64,7 +64,7 @@ public sealed class Session
             case "talk": DealershipContent.Talk(World.Jeremy); break;
             case "choose":
                 if (int.TryParse(a[1], out int index)) DealershipContent.Choose(index);
-                else DealershipContent.Choose(a[1]);
+                else DealershipContent.Choose(line.Trim()[7..].Trim());
                 break;
             case "goto": case "teleport": Move(a[0] == "teleport" && World.Player.IsInVehicle ? bike.transform : World.Player.transform, F(a[1]), F(a[2])); break;
             case "interact": World.Interaction.Interact(World.Player); break;
@@ -83,7 +83,6 @@ public sealed class Session
             case "pref": Preference(a[1], a[2], a[3]); break;
             case "save": World.Save(savePath); Output.Print("[Host] Saved to " + savePath); break;
             case "reload":
-                World.Save(savePath);
                 World.Unload();
                 World.Load(savePath);
                 break;

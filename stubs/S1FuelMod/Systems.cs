@@ -1,6 +1,7 @@
 // Plain stand-in for S1FuelMod (not that mod's code): fuel systems per vehicle, keyed by the vehicle's GUID,
 // written from the Motorcycle Pack's reflection call sites (BikeFuelCompatibility.TryBind) and the project's issue 6.
 using System.Collections.Generic;
+using Il2CppScheduleOne.Interaction;
 using Il2CppScheduleOne.ItemFramework;
 using Il2CppScheduleOne.Vehicles;
 using UnityEngine;
@@ -75,9 +76,16 @@ public class VehicleFuelSystem : MonoBehaviour
 }
 
 // Sits at a vehicle's fuel door; refuels the vehicle's tank from a gasoline can.
-public class VehicleRefuelInteractable : MonoBehaviour
+public class VehicleRefuelInteractable : InteractableObject
 {
     public float litresPerUse = 5f;
+
+    void Awake()
+    {
+        message = "Refuel";
+        MaxInteractionRange = 2f;
+        onInteractStart = Refuel;
+    }
 
     public void Refuel()
     {
