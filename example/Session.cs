@@ -15,15 +15,25 @@ namespace ExampleHost;
 public sealed class Session
 {
     static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
-    readonly string savePath;
-    readonly Assembly fuelMod;
+    string savePath;
+    Assembly fuelMod;
 
     public Session(bool fuelMod, string savePath)
     {
-        this.savePath = Path.GetFullPath(savePath);
         Output.Print("[Host] MelonLoader stand-in: loading mods.");
-        if (fuelMod) this.fuelMod = LoadMod("S1FuelMod.dll");
+        if (fuelMod) LoadFuelMod();
         LoadMod("ScheduleIBikePack.dll");
+        Load(savePath);
+    }
+
+    public bool FuelModLoaded => fuelMod != null;
+
+    public void LoadFuelMod() => fuelMod = LoadMod("S1FuelMod.dll");
+
+    // Loads the scene from a save file, as the game's load menu does.
+    public void Load(string savePath)
+    {
+        this.savePath = Path.GetFullPath(savePath);
         World.Load(this.savePath);
     }
 

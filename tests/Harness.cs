@@ -9,28 +9,36 @@ using Xunit.Abstractions;
 
 namespace ScheduleIBikePack.Tests;
 
-// Collections run by name: "Jobs" (no S1FuelMod) and "Rules" before "Zz Fuel mod", since a loaded S1FuelMod stays loaded.
+// Collections run by name: "Jobs" (no S1FuelMod) and "Rules" before "Zz Fuel mod", since a loaded S1FuelMod stays loaded,
+// and "Zzz Unload" last, since the mod is initialized once a process, as MelonLoader does.
 public sealed class ByName : ITestCollectionOrderer
 {
     public IEnumerable<ITestCollection> OrderTestCollections(IEnumerable<ITestCollection> collections) =>
         collections.OrderBy(c => c.DisplayName, StringComparer.Ordinal);
 }
 
-// One game started as the example host starts it, driven by its commands; disposing quits it.
+// One game: the first starts the example host's session (the mods load once), each loads a fresh scene from its save;
+// disposing unloads the scene.
 public sealed class Game : IDisposable
 {
     public static readonly string[] BuyMaduro =
         ["frames 60", "talk", "choose I'd like to buy a bike.", "choose s1_offroad_motorcycle", "choose CONFIRM_YES", "choose BUY_ONLINE", "frames 5"];
     readonly int start;
     public readonly string SavePath;
-    public readonly Session Session;
+    static Session shared;
+    public Session Session => shared;
 
     public Game(bool fuelMod = false, string save = null, params string[] commands)
     {
         Output.Echo = false;
         start = Output.Lines.Count;
         SavePath = save ?? Path.Combine(Path.GetTempPath(), "bikepack-" + Guid.NewGuid() + ".txt");
-        Session = new Session(fuelMod, SavePath);
+        if (shared == null) shared = new Session(fuelMod, SavePath);
+        else
+        {
+            if (fuelMod && !shared.FuelModLoaded) shared.LoadFuelMod();
+            shared.Load(SavePath);
+        }
         Run(commands);
     }
 
@@ -53,5 +61,9 @@ public sealed class Game : IDisposable
         return Run(FormattableString.Invariant($"goto {p.x} {p.z + 1}"), "interact", $"frames {frames}");
     }
 
-    public void Dispose() => Session.Quit();
+    public void Dispose()
+    {
+        World.Unload();
+        StandIn.Input.ReleaseAll();
+    }
 }

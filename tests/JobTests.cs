@@ -12,30 +12,20 @@ namespace ScheduleIBikePack.Tests;
 [Collection("Jobs")]
 public class LoadJobs
 {
-    const string Owner = "example.schedulei.bikepack";
+    internal const string Owner = "example.schedulei.bikepack";
 
-    static int PatchedByMod() => Harmony.GetAllPatchedMethods().Count(m => Harmony.GetPatchInfo(m).Owners.Contains(Owner));
+    internal static int PatchedByMod() => Harmony.GetAllPatchedMethods().Count(m => Harmony.GetPatchInfo(m).Owners.Contains(Owner));
 
     [Fact]
     public void ModLoadsWithEveryPatchAndItsPreferences()
     {
         using var game = new Game();
-        Assert.Contains("Motorcycle Pack 0.1.15 beta", game.Log);
-        // 43 Patch calls on 36 distinct methods; the S1FuelMod prefix is only patched when that mod is loaded.
-        Assert.Equal(36, PatchedByMod());
+        Assert.Contains(Output.Lines, l => l.StartsWith("[Motorcycle Pack] Motorcycle Pack 0.1.15 beta"));
+        // 39 distinct methods; the S1FuelMod prefix is only patched when that mod is loaded.
+        Assert.Equal(39, PatchedByMod());
         var preferences = File.ReadAllText(MelonLoader.MelonPreferences.FilePath);
         Assert.Contains("[MotorcyclePack]", preferences);
         Assert.Contains("LeanBackKey = \"DownArrow\"", preferences);
-    }
-
-    [Fact]
-    public void UnloadingUnpatchesAndResets()
-    {
-        using var game = new Game(commands: "frames 60");
-        var display = GameObject.Find("/Map/ScheduleIBikePack_GarageDisplay");
-        Engine.Shutdown();
-        Assert.Equal(0, PatchedByMod());
-        Assert.True(display == null);
     }
 
     [Fact]
@@ -216,7 +206,8 @@ public class FuelJobs
     public void FuelModKeysTheBikeTankToItsGuidAndGatesThrottle()
     {
         using var game = new Game(fuelMod: true, commands: Game.BuyMaduro);
-        Assert.Contains("optional S1FuelMod compatibility enabled", game.Log);
+        Assert.Contains(Output.Lines, l => l.Contains("optional S1FuelMod compatibility enabled"));
+        Assert.Equal(40, LoadJobs.PatchedByMod());
         Assert.Equal(game.Bike.GUID.ToString(), Guid(FuelSystem(game.Bike)));
         game.Run("save", "reload", "frames 60");
         Assert.Equal(game.Bike.GUID.ToString(), Guid(FuelSystem(game.Bike)));
@@ -238,5 +229,20 @@ public class FuelJobs
         Assert.True(door.enabled);
         game.Run("equip none", "frames 2");
         Assert.False(door.enabled);
+    }
+}
+
+[Collection("Zzz Unload")]
+public class UnloadJob
+{
+    [Fact]
+    public void UnloadingUnpatchesAndResets()
+    {
+        using var game = new Game(commands: "frames 60");
+        var display = GameObject.Find("/Map/ScheduleIBikePack_GarageDisplay");
+        Assert.True(display != null);
+        Engine.Shutdown();
+        Assert.Equal(0, LoadJobs.PatchedByMod());
+        Assert.True(display == null);
     }
 }
