@@ -54,12 +54,15 @@ public sealed class Game : IDisposable
 
     public LandVehicle Bike => Session.Bike();
 
-    // Walks beside the nearest bike and interacts with it.
-    public string Mount(int frames = 60)
+    // Walks beside the nearest bike (a metre to its +Z side).
+    public string GoBeside()
     {
         var p = Bike.transform.position;
-        return Run(FormattableString.Invariant($"goto {p.x} {p.z + 1}"), "interact", $"frames {frames}");
+        return Run(FormattableString.Invariant($"goto {p.x} {p.z + 1}"));
     }
+
+    // Walks beside the nearest bike and interacts with it.
+    public string Mount(int frames = 60) => GoBeside() + Run("interact", $"frames {frames}");
 
     public void Dispose()
     {

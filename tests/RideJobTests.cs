@@ -328,7 +328,9 @@ public class RideJobTests
     [Fact]
     public void PAndShiftPCyclePaintOnAStoppedBike()
     {
-        using var game = new Game(commands: [.. Game.BuyMaduro, "goto 8 12", "key P", "frames 20"]);
+        using var game = new Game(commands: Game.BuyMaduro);
+        game.GoBeside();
+        game.Run("key P", "frames 20");
         var bike = game.Bike;
         Assert.Equal(EVehicleColor.Red, bike.OwnedColor);
         var red = Paint(bike);

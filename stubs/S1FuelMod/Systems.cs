@@ -82,7 +82,6 @@ public class VehicleRefuelInteractable : InteractableObject
 
     void Awake()
     {
-        message = "Refuel";
         MaxInteractionRange = 2f;
         onInteractStart = Refuel;
     }

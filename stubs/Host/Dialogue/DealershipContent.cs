@@ -34,13 +34,11 @@ public static class DialogueUi
     static readonly List<string> lines = new();
 
     public static bool IsOpen => open != null;
-    public static string Text { get; private set; }
     public static IReadOnlyList<ShownChoice> Choices => shown;
 
     internal static void Present(DialogueController controller, string text, List<ShownChoice> choices)
     {
         open = choices.Count > 0 ? controller : null;
-        Text = text;
         shown.Clear();
         shown.AddRange(choices);
         lines.Clear();
@@ -58,7 +56,6 @@ public static class DialogueUi
     {
         if (open != null && controller != null && open != controller) return;
         open = null;
-        Text = null;
         shown.Clear();
     }
 
@@ -81,9 +78,6 @@ public static class DialogueUi
 
 public static class DealershipContent
 {
-    public static IReadOnlyList<ShownChoice> Choices => DialogueUi.Choices;
-    public static string Text => DialogueUi.Text;
-    public static bool IsOpen => DialogueUi.IsOpen;
 
     // Creates Jeremy under parent with a listing for every vehicle prefab of the manager, his salesman
     // dialogue handler (with the salesman conversation) and his dialogue controller.

@@ -8,7 +8,7 @@ namespace Il2CppScheduleOne
     // Reads the stand-in's input: the motion axis (x steer, y throttle) and Jump (handbrake).
     public class GameInput
     {
-        public enum ButtonCode { Jump, Interact, Crouch, Sprint }
+        public enum ButtonCode { Jump }
         public static bool IsTyping { get; set; }
         public static Vector2 MotionAxis => StandIn.Input.MotionAxis;
         public static bool GetButton(ButtonCode button) => button == ButtonCode.Jump && StandIn.Input.Jump;
@@ -90,7 +90,6 @@ namespace Il2CppScheduleOne.UI.Huds
     // The HUD on the scene's overlay canvas.
     public class HUD : Singleton<HUD>
     {
-        public Canvas canvas;
     }
 }
 
@@ -106,9 +105,8 @@ namespace Il2CppScheduleOne.Interaction
 {
     public class InteractableObject : MonoBehaviour
     {
-        public enum EInteractableState { Default, Invalid, Disabled, Label }
+        public enum EInteractableState { Default, Invalid }
 
-        public string message = "Interact";
         public EInteractableState interactionState;
         public bool RequiresUniqueClick;
         public bool LimitInteractionAngle;
@@ -118,7 +116,7 @@ namespace Il2CppScheduleOne.Interaction
         public System.Action onHovered;
         public System.Action onInteractStart;
 
-        public void SetMessage(string text) => message = text;
+        public void SetMessage(string text) { }
         public void SetInteractableState(EInteractableState state) => interactionState = state;
 
         // The player looks at it: the prompt is reset, then its owner updates it.
@@ -228,11 +226,10 @@ namespace Il2CppScheduleOne.Graffiti
 
 namespace Il2CppFishNet.Object
 {
-    public enum DespawnType : byte { Destroy, Pool }
+    public enum DespawnType : byte { Destroy }
 
     // The vehicle's network identity (Player.CurrentVehicle points at it).
     public class NetworkObject : MonoBehaviour
     {
-        public bool IsSpawned;
     }
 }

@@ -82,7 +82,6 @@ namespace StandIn
             vehicle.boundingBox = Box(bounds, new Vector3(0f, h * 0.5f + 0.2f, 0f), new Vector3(w, h, l), true);
             var interaction = Child(root.transform, "Interaction", Vector3.zero);
             vehicle.intObj = interaction.AddComponent<InteractableObject>();
-            vehicle.intObj.message = "Drive";
             Box(interaction, new Vector3(0f, h * 0.5f, 0f), new Vector3(w + 0.4f, h, l + 0.4f), true);
 
             var seats = Child(root.transform, "Seats", Vector3.zero).transform;
@@ -211,7 +210,7 @@ namespace StandIn
             var head = Bone(neck, "Head", 0f, 0.1f, 0f);
             var ik = go.AddComponent<BipedIK>();
             var r = ik.references;
-            r.root = go.transform; r.pelvis = hips; r.head = head;
+            r.pelvis = hips; r.head = head;
             r.spine = new Il2CppReferenceArray<Transform>(new[] { spine, spine1, chest });
             Transform shoulderL = null, shoulderR = null;
             for (int side = -1; side <= 1; side += 2)

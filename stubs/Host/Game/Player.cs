@@ -106,14 +106,6 @@ namespace Il2CppScheduleOne.PlayerScripts
     public class PlayerMovement : PlayerSingleton<PlayerMovement>
     {
         public const float DefaultCharacterControllerHeight = 1.85f;
-
-        // Walks the player to a point on foot (placed there; no locomotion is simulated).
-        public void Teleport(Vector3 position)
-        {
-            var player = GetComponent<Player>();
-            if (player == null || player.IsInVehicle) return;
-            transform.position = position;
-        }
     }
 }
 
@@ -171,16 +163,12 @@ namespace Il2CppRootMotion
     public class SolverManager : MonoBehaviour
     {
         public bool componentInitiated;
-        public int LastSolvedFrame = -1;
 
         public void Start() => componentInitiated = true;
 
-        // Where the solver would run each frame (no IK is solved: the frame is recorded).
+        // Where the solver would run each frame (no IK is solved).
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void LateUpdate()
-        {
-            if (componentInitiated) LastSolvedFrame = Time.frameCount;
-        }
+        public void LateUpdate() { }
     }
 }
 
@@ -198,14 +186,13 @@ namespace Il2CppRootMotion.FinalIK
 
     public class IKSolverLimb : IKSolver
     {
-        public enum BendModifier { Animation, Target, Parent, Arm, Goal }
-        public AvatarIKGoal goal;
+        public enum BendModifier { Goal = 4 }
         public Transform target, bendGoal;
         public BendModifier bendModifier;
         public float bendModifierWeight = 1f, maintainRotationWeight;
         public Quaternion IKRotation = Quaternion.identity;
-        public float IKRotationWeight = 1f;
-        public IKSolverLimb(AvatarIKGoal goal) { this.goal = goal; IKPositionWeight = 0f; IKRotationWeight = 0f; }
+        public float IKRotationWeight;
+        public IKSolverLimb() => IKPositionWeight = 0f;
     }
 
     public class IKConstraintsBiped
@@ -216,7 +203,7 @@ namespace Il2CppRootMotion.FinalIK
 
     public class BipedReferences
     {
-        public Transform root, pelvis, head;
+        public Transform pelvis, head;
         public Transform leftThigh, leftCalf, leftFoot, rightThigh, rightCalf, rightFoot;
         public Transform leftUpperArm, leftForearm, leftHand, rightUpperArm, rightForearm, rightHand;
         public Il2CppReferenceArray<Transform> spine;
@@ -228,8 +215,7 @@ namespace Il2CppRootMotion.FinalIK
         public IKSolverLookAt lookAt = new();
         public IKSolverAim aim = new();
         public IKConstraintsBiped pelvis = new();
-        public IKSolverLimb leftHand = new(AvatarIKGoal.LeftHand), rightHand = new(AvatarIKGoal.RightHand);
-        public IKSolverLimb leftFoot = new(AvatarIKGoal.LeftFoot), rightFoot = new(AvatarIKGoal.RightFoot);
+        public IKSolverLimb leftHand = new(), rightHand = new(), leftFoot = new(), rightFoot = new();
     }
 
     public class BipedIK : SolverManager
@@ -255,8 +241,8 @@ namespace Il2CppRootMotion.FinalIK
         public void SetIKPositionWeight(AvatarIKGoal goal, float weight) => GetGoalIK(goal).IKPositionWeight = weight;
         public void SetIKRotationWeight(AvatarIKGoal goal, float weight) => GetGoalIK(goal).IKRotationWeight = weight;
 
-        // Solves on demand (recorded; no IK is solved).
-        public void UpdateBipedIK() => LastSolvedFrame = Time.frameCount;
+        // Solves on demand (no IK is solved).
+        public void UpdateBipedIK() { }
     }
 
     public class AimIK : SolverManager

@@ -57,12 +57,8 @@ namespace Il2CppScheduleOne.Vehicles
         public float throttleOverride, steerOverride;
         public Action onHandbrakeApplied;
         public EVehicleColor _OwnedColor_k__BackingField;
-        public EVehicleColor AppliedColor;
-        public bool IsReversing, IsTurnedOver, IsOutOfBounds, ObstaclesActive;
-        public Collision LastCollision;
 
         public string VehicleCode => vehicleCode;
-        public string VehicleName => vehicleName;
         public float VehiclePrice => vehiclePrice;
         public EVehicleColor OwnedColor => _OwnedColor_k__BackingField;
         public Guid GUID { get; set; }
@@ -209,7 +205,7 @@ namespace Il2CppScheduleOne.Vehicles
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void UpdateTurnOver() => IsTurnedOver = Vector3.Dot(transform.up, Vector3.up) < 0.3f;
+        public void UpdateTurnOver() { }
 
         public void UpdatePhysicallySimulated(bool force)
         {
@@ -224,13 +220,12 @@ namespace Il2CppScheduleOne.Vehicles
 
         public void SetObstaclesActive(bool active)
         {
-            ObstaclesActive = active;
             if (NavMeshObstacle != null) NavMeshObstacle.enabled = active;
         }
 
-        public void UpdateOutOfBounds() => IsOutOfBounds = transform.position.y < -100f;
+        public void UpdateOutOfBounds() { }
         public void SetIsBraking(bool braking) => BrakesApplied = braking;
-        public void SetIsReversing(bool reversing) => IsReversing = reversing;
+        public void SetIsReversing(bool reversing) { }
 
         // Shows or hides the vehicle: its renderers and its interactable.
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -242,7 +237,7 @@ namespace Il2CppScheduleOne.Vehicles
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void OnCollisionEnter(Collision collision) => LastCollision = collision;
+        public void OnCollisionEnter(Collision collision) { }
 
         // The interact prompt: an owned, empty vehicle can be driven.
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -293,7 +288,7 @@ namespace Il2CppScheduleOne.Vehicles
         public void OnLocalPlayerExit() => HasChanged = true;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void ApplyColor(EVehicleColor col) => AppliedColor = col;
+        public void ApplyColor(EVehicleColor col) { }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void ApplyOwnedColor() => ApplyColor(OwnedColor);
@@ -350,18 +345,12 @@ namespace Il2CppScheduleOne.Vehicles
         public bool DriftParticlesEnabled = true, DriftAudioEnabled = true;
         public ParticleSystem DriftParticles;
         public AudioSource DriftAudioSource;
-        public bool IsDrifting;
 
         public void FixedUpdate() => FixedUpdateWheel();
         public void Update() => FakeWheelRotation();
 
-        // Drift state from the wheel's sideways motion (no physics).
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void FixedUpdateWheel()
-        {
-            if (vehicle == null || vehicle.Rb == null || wheelCollider == null) return;
-            IsDrifting = wheelCollider.isGrounded && Mathf.Abs(Vector3.Dot(vehicle.Rb.velocity, transform.right)) > 3f;
-        }
+        public void FixedUpdateWheel() { }
 
         // Places the wheel model at the collider's pose.
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -389,8 +378,7 @@ namespace Il2CppScheduleOne.Vehicles
 
     public class PlayerPusher : MonoBehaviour
     {
-        public bool Active = true;
-        public void SetEnabled(bool active) => Active = active;
+        public void SetEnabled(bool active) { }
     }
 
     // The light control: HeadlightsOn (the game's light key toggles it); Update refreshes the visuals.
@@ -467,7 +455,6 @@ namespace Il2CppScheduleOne.Vehicles
             vehicle.IsPlayerOwned = playerOwned;
             vehicle.IsSpawned = true;
             var network = vehicle.NetworkObject;
-            if (network != null) network.IsSpawned = true;
             AllVehicles.Add(vehicle);
             if (playerOwned) PlayerOwnedVehicles.Add(vehicle);
             HasChanged = true;
@@ -564,9 +551,7 @@ namespace Il2CppScheduleOne.Vehicles.Sound
     public class AudioSourceController : MonoBehaviour
     {
         public float VolumeMultiplier = 1f;
-        public bool IsPlaying;
-        public void Play() => IsPlaying = true;
-        public void Stop() => IsPlaying = false;
+        public void Stop() { }
     }
 
     public class VehicleSound : MonoBehaviour

@@ -116,7 +116,7 @@ namespace StandIn
             var hud = new GameObject("HUD");
             Hud = hud.AddComponent<Canvas>();
             Hud.renderMode = RenderMode.ScreenSpaceOverlay;
-            hud.AddComponent<HUD>().canvas = Hud;
+            hud.AddComponent<HUD>();
             BuildHudImage(hud.transform);
             var font = ScriptableObject.CreateInstance<TMP_FontAsset>();
             font.name = "Default Font";

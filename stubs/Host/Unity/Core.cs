@@ -37,30 +37,19 @@ namespace UnityEngine
             return aNull || bNull ? aNull && bNull : ReferenceEquals(a, b);
         }
         public static bool operator !=(Object a, Object b) => !(a == b);
-        public static implicit operator bool(Object o) => Alive(o);
         public override bool Equals(object other) => ReferenceEquals(this, other);
         public override int GetHashCode() => instanceId;
         public override string ToString() => $"{name} ({GetType().FullName})";
 
         // ---- Destroy ----
         public static void Destroy(Object obj) { if (Alive(obj)) obj.DestroyNow(); }
-        public static void Destroy(Object obj, float delay) => Destroy(obj);
-        public static void DestroyImmediate(Object obj) => Destroy(obj);
-        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets) => Destroy(obj);
 
         internal virtual void DestroyNow() { destroyed = true; live.Remove(instanceId); }
 
         // ---- Instantiate ----
-        public static T Instantiate<T>(T original) where T : Object => (T)CloneRoot(original, null, false, null);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)CloneRoot(original, parent, false, null);
-        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object =>
-            (T)CloneRoot(original, parent, worldPositionStays, null);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object =>
-            (T)CloneRoot(original, null, true, (position, rotation));
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object =>
-            (T)CloneRoot(original, parent, true, (position, rotation));
+        public static T Instantiate<T>(T original) where T : Object => (T)CloneRoot(original);
 
-        static Object CloneRoot(Object original, Transform parent, bool worldStays, (Vector3 position, Quaternion rotation)? pose)
+        static Object CloneRoot(Object original)
         {
             if (!Alive(original)) throw new System.ArgumentException("The Object you want to instantiate is null.");
             GameObject source = original is GameObject g ? g : original is Component c ? c.gameObject : null;
@@ -79,22 +68,8 @@ namespace UnityEngine
             var t = clone.transform;
             var src = source.transform;
             t.localScale = src.localScale;
-            if (parent == null)
-            {
-                t.localPosition = pose?.position ?? src.position;
-                t.localRotation = pose?.rotation ?? src.rotation;
-            }
-            else if (pose != null)
-            {
-                t.SetParent(parent, false);
-                t.SetPositionAndRotation(pose.Value.position, pose.Value.rotation);
-            }
-            else
-            {
-                t.localPosition = worldStays ? src.position : src.localPosition;
-                t.localRotation = worldStays ? src.rotation : src.localRotation;
-                t.SetParent(parent, worldStays);
-            }
+            t.localPosition = src.position;
+            t.localRotation = src.rotation;
             return original is Component oc ? map[oc] : clone;
         }
 
@@ -174,25 +149,6 @@ namespace UnityEngine
             return value;
         }
 
-        // ---- Finding ----
-        public static T FindObjectOfType<T>() where T : Object
-        {
-            foreach (var o in live.Values) if (o is T t && IsActiveLoaded(o)) return t;
-            return null;
-        }
-        public static T[] FindObjectsOfType<T>() where T : Object
-        {
-            var result = new List<T>();
-            foreach (var o in live.Values) if (o is T t && IsActiveLoaded(o)) result.Add(t);
-            return result.ToArray();
-        }
-        static bool IsActiveLoaded(Object o) => o switch
-        {
-            GameObject go => go.activeInHierarchy,
-            Behaviour b => b.gameObject != null && b.gameObject.activeInHierarchy && b.enabled,
-            Component c => c.gameObject != null && c.gameObject.activeInHierarchy,
-            _ => true
-        };
     }
 
     /// <summary>Containers that the stand-in copies (remapping their elements) when an object is cloned.</summary>
@@ -216,7 +172,6 @@ namespace UnityEngine
 
         public T GetComponent<T>() => go.GetComponent<T>();
         public Il2CppArrayBase<T> GetComponents<T>() => go.GetComponents<T>();
-        public T GetComponentInChildren<T>(bool includeInactive = false) => go.GetComponentInChildren<T>(includeInactive);
         public Il2CppArrayBase<T> GetComponentsInChildren<T>(bool includeInactive = false) => go.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>(bool includeInactive = false) => go.GetComponentInParent<T>(includeInactive);
 
@@ -235,7 +190,6 @@ namespace UnityEngine
     public class Behaviour : Component
     {
         public bool enabled { get; set; } = true;
-        public bool isActiveAndEnabled => enabled && go != null && go.activeInHierarchy;
     }
 
     /// <summary>Script components: the player loop (StandIn.Engine) calls Awake, Start, FixedUpdate, Update, LateUpdate by name.</summary>
@@ -252,12 +206,7 @@ namespace UnityEngine
         internal bool activeSelfValue = true, dying;
         internal Scene ownScene;
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, true) { }
-        public GameObject(string name, params System.Type[] componentTypes) : this(name, true)
-        {
-            foreach (var type in componentTypes) AddComponentOfType(type);
-        }
         GameObject(string name, bool withTransform)
         {
             this.name = name;
@@ -266,10 +215,7 @@ namespace UnityEngine
         }
 
         public Transform transform => transformRef;
-        public GameObject gameObject => this;
         public int layer { get; set; }
-        public string tag { get; set; } = "Untagged";
-        public bool CompareTag(string value) => tag == value;
         public bool activeSelf => activeSelfValue;
         public bool activeInHierarchy => activeSelfValue && (transformRef?.parentRef == null || transformRef.parentRef.gameObject.activeInHierarchy);
         public void SetActive(bool value) => activeSelfValue = value;
@@ -311,11 +257,6 @@ namespace UnityEngine
             var result = new List<T>();
             foreach (var c in components) if (c is T t && !c.destroyed) result.Add(t);
             return new Il2CppArrayBase<T>(result.ToArray());
-        }
-        public T GetComponentInChildren<T>(bool includeInactive = false)
-        {
-            var all = GetComponentsInChildren<T>(includeInactive);
-            return all.Length > 0 ? all[0] : default;
         }
         public Il2CppArrayBase<T> GetComponentsInChildren<T>(bool includeInactive = false)
         {
@@ -394,7 +335,7 @@ namespace UnityEngine
         {
             var go = new GameObject(source.name, false)
             {
-                layer = source.layer, tag = source.tag, activeSelfValue = source.activeSelfValue, hideFlags = source.hideFlags
+                layer = source.layer, activeSelfValue = source.activeSelfValue, hideFlags = source.hideFlags
             };
             map[source] = go;
             foreach (var c in source.components)
@@ -415,7 +356,7 @@ namespace UnityEngine
         }
     }
 
-    public class Transform : Component, IEnumerable
+    public class Transform : Component
     {
         internal Transform parentRef;
         internal List<Transform> children = new();
@@ -428,7 +369,6 @@ namespace UnityEngine
         public Vector3 localPosition { get => localPositionValue; set => localPositionValue = value; }
         public Quaternion localRotation { get => localRotationValue; set => localRotationValue = Quaternion.Normalize(value); }
         public Vector3 localScale { get => localScaleValue; set => localScaleValue = value; }
-        public Vector3 localEulerAngles { get => localRotationValue.eulerAngles; set => localRotation = Quaternion.Euler(value); }
 
         public Vector3 position
         {
@@ -440,7 +380,6 @@ namespace UnityEngine
             get => parentRef == null ? localRotationValue : parentRef.rotation * localRotationValue;
             set => localRotation = parentRef == null ? value : Quaternion.Inverse(parentRef.rotation) * value;
         }
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
         public Vector3 lossyScale => parentRef == null ? localScaleValue : Vector3.Scale(parentRef.lossyScale, localScaleValue);
 
         public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
@@ -448,16 +387,12 @@ namespace UnityEngine
         public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
 
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation) { this.position = position; this.rotation = rotation; }
-        public void SetLocalPositionAndRotation(Vector3 position, Quaternion rotation) { localPosition = position; localRotation = rotation; }
-        public void LookAt(Vector3 worldPosition) => rotation = Quaternion.LookRotation(worldPosition - position);
-        public void LookAt(Transform target) => LookAt(target.position);
 
         Vector3 LocalToParent(Vector3 p) => localPositionValue + localRotationValue * Vector3.Scale(localScaleValue, p);
         Vector3 ParentToLocal(Vector3 p) => Divide(Quaternion.Inverse(localRotationValue) * (p - localPositionValue), localScaleValue);
         static Vector3 Divide(Vector3 v, Vector3 s) => new(s.x != 0 ? v.x / s.x : 0, s.y != 0 ? v.y / s.y : 0, s.z != 0 ? v.z / s.z : 0);
 
         public Vector3 TransformPoint(Vector3 p) { var q = LocalToParent(p); return parentRef == null ? q : parentRef.TransformPoint(q); }
-        public Vector3 TransformPoint(float x, float y, float z) => TransformPoint(new Vector3(x, y, z));
         public Vector3 InverseTransformPoint(Vector3 p) => ParentToLocal(parentRef == null ? p : parentRef.InverseTransformPoint(p));
         public Vector3 TransformDirection(Vector3 d) => rotation * d;
         public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
@@ -465,11 +400,6 @@ namespace UnityEngine
         {
             var q = localRotationValue * Vector3.Scale(localScaleValue, v);
             return parentRef == null ? q : parentRef.TransformVector(q);
-        }
-        public Vector3 InverseTransformVector(Vector3 v)
-        {
-            var q = parentRef == null ? v : parentRef.InverseTransformVector(v);
-            return Divide(Quaternion.Inverse(localRotationValue) * q, localScaleValue);
         }
 
         public Matrix4x4 localToWorldMatrix
@@ -480,17 +410,13 @@ namespace UnityEngine
                 return parentRef == null ? local : parentRef.localToWorldMatrix * local;
             }
         }
-        public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
 
         // ---- Hierarchy ----
         public Transform parent { get => parentRef; set => SetParent(value, true); }
         public Transform root { get { var t = this; while (t.parentRef != null) t = t.parentRef; return t; } }
         public int childCount => children.Count;
         public Transform GetChild(int index) => children[index];
-        public int GetSiblingIndex() => parentRef?.children.IndexOf(this) ?? 0;
-        public void SetAsLastSibling() { if (parentRef != null) { parentRef.children.Remove(this); parentRef.children.Add(this); } }
 
-        public void SetParent(Transform parent) => SetParent(parent, true);
         public void SetParent(Transform parent, bool worldPositionStays)
         {
             if (parent is not null && parent.IsChildOf(this)) return;
@@ -537,8 +463,6 @@ namespace UnityEngine
             return t;
         }
 
-        public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
-
         /// <summary>Swaps this transform for another (Transform → RectTransform), keeping pose and hierarchy.</summary>
         internal void ReplaceWith(Transform other)
         {
@@ -561,13 +485,6 @@ namespace UnityEngine
     {
         public Vector2 sizeDelta { get; set; } = new(100, 100);
         public Vector2 pivot { get; set; } = new(0.5f, 0.5f);
-        public Vector2 anchorMin { get; set; } = new(0.5f, 0.5f);
-        public Vector2 anchorMax { get; set; } = new(0.5f, 0.5f);
-        public Vector2 anchoredPosition
-        {
-            get => new(localPosition.x, localPosition.y);
-            set => localPosition = new Vector3(value.x, value.y, localPosition.z);
-        }
         /// <summary>Local rectangle around the pivot (anchors do not stretch it in this stand-in).</summary>
         public Rect rect => new(-pivot.x * sizeDelta.x, -pivot.y * sizeDelta.y, sizeDelta.x, sizeDelta.y);
     }
@@ -608,8 +525,4 @@ namespace UnityEngine.SceneManagement
         public override int GetHashCode() => handle;
     }
 
-    public static class SceneManager
-    {
-        public static Scene GetActiveScene() => StandIn.Engine.CurrentScene;
-    }
 }

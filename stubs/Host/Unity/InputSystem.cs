@@ -25,7 +25,6 @@ namespace UnityEngine.InputSystem
         public Key keyCode { get; }
         public bool isPressed => StandIn.Input.IsDown(keyCode);
         public bool wasPressedThisFrame => StandIn.Input.WentDown(keyCode);
-        public bool wasReleasedThisFrame => StandIn.Input.WentUp(keyCode);
     }
 
     public class Keyboard

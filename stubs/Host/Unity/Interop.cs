@@ -66,7 +66,6 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
     {
         public Il2CppReferenceArray(long size) : base(new T[size]) { }
         public Il2CppReferenceArray(T[] items) : base((T[])items.Clone()) { }
-        public static implicit operator Il2CppReferenceArray<T>(T[] items) => items == null ? null : new Il2CppReferenceArray<T>(items);
     }
 }
 
@@ -89,23 +88,18 @@ namespace Il2CppSystem
     {
         public Type(System.Type type) => SystemType = type;
         public System.Type SystemType { get; }
-        public string Name => SystemType.Name;
-        public string FullName => SystemType.FullName;
         public override string ToString() => SystemType.FullName;
     }
 
     public class Nullable<T> : Object where T : struct
     {
-        public Nullable(T value) { this.value = value; HasValue = true; }
-        readonly T value;
-        public bool HasValue { get; }
-        public T Value => HasValue ? value : throw new System.InvalidOperationException("Nullable object must have a value.");
+        public Nullable(T value) { }
     }
 }
 
 namespace Il2CppSystem.Collections.Generic
 {
-    /// <summary>Il2Cpp List: Add/Remove/Count/indexer/Contains/Clear, an explicit enumerator, and foreach.</summary>
+    /// <summary>Il2Cpp List: Add/Remove/Count/indexer, an explicit enumerator, and foreach.</summary>
     public class List<T> : Object, IEnumerable<T>, UnityEngine.IStandInContainer
     {
         internal System.Collections.Generic.List<T> Items = new();
@@ -131,12 +125,6 @@ namespace Il2CppSystem.Collections.Generic
 
         public void Add(T item) => Items.Add(item);
         public bool Remove(T item) => Items.Remove(item);
-        public void RemoveAt(int index) => Items.RemoveAt(index);
-        public void Insert(int index, T item) => Items.Insert(index, item);
-        public bool Contains(T item) => Items.Contains(item);
-        public int IndexOf(T item) => Items.IndexOf(item);
-        public void Clear() => Items.Clear();
-        public T[] ToArray() => Items.ToArray();
 
         public Enumerator GetEnumerator() => new(this);
         IEnumerator<T> IEnumerable<T>.GetEnumerator() => Items.GetEnumerator();

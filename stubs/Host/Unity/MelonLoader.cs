@@ -16,21 +16,18 @@ namespace MelonLoader
     {
         public MelonInfoAttribute(Type type, string name, string version, string author, string downloadLink = null)
         {
-            Type = type; Name = name; Version = version; Author = author; DownloadLink = downloadLink;
+            Type = type; Name = name; Version = version; Author = author;
         }
         public Type Type { get; }
         public string Name { get; }
         public string Version { get; }
         public string Author { get; }
-        public string DownloadLink { get; }
     }
 
     [AttributeUsage(AttributeTargets.Assembly, AllowMultiple = true)]
     public sealed class MelonGameAttribute : Attribute
     {
-        public MelonGameAttribute(string developer = null, string name = null) { Developer = developer; Name = name; }
-        public string Developer { get; }
-        public string Name { get; }
+        public MelonGameAttribute(string developer = null, string name = null) { }
     }
 
     public abstract class MelonMod
@@ -54,8 +51,6 @@ namespace MelonLoader
         public static void Msg(string txt) => Print(NameOf(Assembly.GetCallingAssembly()), null, txt);
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static void Warning(string txt) => Print(NameOf(Assembly.GetCallingAssembly()), "Warning", txt);
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public static void Error(string txt) => Print(NameOf(Assembly.GetCallingAssembly()), "Error", txt);
 
         /// <summary>The loaded mod whose assembly made the call, else "MelonLoader".</summary>
         static string NameOf(Assembly caller)
@@ -73,7 +68,6 @@ namespace MelonLoader
             public Instance(string name) => this.name = name;
             public void Msg(string txt) => Print(name, null, txt);
             public void Warning(string txt) => Print(name, "Warning", txt);
-            public void Error(string txt) => Print(name, "Error", txt);
         }
     }
 
@@ -87,7 +81,7 @@ namespace MelonLoader
         {
             var existing = GetCategory(identifier);
             if (existing != null) return existing;
-            var category = new MelonPreferences_Category(identifier, display_name ?? identifier);
+            var category = new MelonPreferences_Category(identifier);
             categories.Add(category);
             return category;
         }
@@ -194,14 +188,13 @@ namespace MelonLoader
     public class MelonPreferences_Category
     {
         internal readonly List<MelonPreferences_Entry> Entries = new();
-        internal MelonPreferences_Category(string identifier, string displayName) { Identifier = identifier; DisplayName = displayName; }
+        internal MelonPreferences_Category(string identifier) => Identifier = identifier;
         public string Identifier { get; }
-        public string DisplayName { get; }
 
         public MelonPreferences_Entry<T> CreateEntry<T>(string identifier, T default_value, string display_name = null, string description = null)
         {
             if (GetEntry<T>(identifier) is { } existing) return existing;
-            var entry = new MelonPreferences_Entry<T>(this, identifier, default_value, display_name ?? identifier, description);
+            var entry = new MelonPreferences_Entry<T>(this, identifier, default_value);
             Entries.Add(entry);
             MelonPreferences.Bind(entry);
             return entry;
@@ -215,22 +208,18 @@ namespace MelonLoader
     {
         public MelonPreferences_Category Category { get; protected set; }
         public string Identifier { get; protected set; }
-        public string DisplayName { get; protected set; }
-        public string Description { get; protected set; }
         internal abstract string Serialize();
         internal abstract bool TryParse(string raw);
     }
 
     public class MelonPreferences_Entry<T> : MelonPreferences_Entry
     {
-        internal MelonPreferences_Entry(MelonPreferences_Category category, string identifier, T defaultValue, string displayName, string description)
+        internal MelonPreferences_Entry(MelonPreferences_Category category, string identifier, T defaultValue)
         {
-            Category = category; Identifier = identifier; DefaultValue = defaultValue; Value = defaultValue;
-            DisplayName = displayName; Description = description;
+            Category = category; Identifier = identifier; Value = defaultValue;
         }
 
         public T Value { get; set; }
-        public T DefaultValue { get; }
 
         internal override string Serialize() => Value switch
         {

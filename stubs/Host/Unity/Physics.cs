@@ -165,14 +165,7 @@ namespace UnityEngine
         }
     }
 
-    public class PhysicMaterial : Object
-    {
-        public PhysicMaterial() { }
-        public PhysicMaterial(string name) => this.name = name;
-        public float dynamicFriction { get; set; } = 0.6f;
-        public float staticFriction { get; set; } = 0.6f;
-        public float bounciness { get; set; }
-    }
+    public class PhysicMaterial : Object { }
 
     public class Collider : Component
     {
@@ -184,37 +177,12 @@ namespace UnityEngine
         public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
         public PhysicMaterial sharedMaterial { get; set; }
-        public PhysicMaterial material { get => sharedMaterial; set => sharedMaterial = value; }
         /// <summary>The Rigidbody on this object or its nearest parent that has one.</summary>
         public Rigidbody attachedRigidbody => gameObject?.GetComponentInParent<Rigidbody>(true);
 
         internal virtual bool TryShape(out WorldShape shape) { shape = default; return false; }
 
-        /// <summary>World-space box around the collider.</summary>
-        public Bounds bounds
-        {
-            get
-            {
-                if (!TryShape(out var s)) return new Bounds(transform.position, Vector3.zero);
-                switch (s.kind)
-                {
-                    case WorldShape.Kind.Capsule:
-                        var b = new Bounds(s.a, Vector3.one * (2 * s.r));
-                        b.Encapsulate(new Bounds(s.b, Vector3.one * (2 * s.r)));
-                        return b;
-                    case WorldShape.Kind.Box:
-                        var e = new Vector3(
-                            System.MathF.Abs(s.ax.x) * s.half.x + System.MathF.Abs(s.ay.x) * s.half.y + System.MathF.Abs(s.az.x) * s.half.z,
-                            System.MathF.Abs(s.ax.y) * s.half.x + System.MathF.Abs(s.ay.y) * s.half.y + System.MathF.Abs(s.az.y) * s.half.z,
-                            System.MathF.Abs(s.ax.z) * s.half.x + System.MathF.Abs(s.ay.z) * s.half.y + System.MathF.Abs(s.az.z) * s.half.z);
-                        return new Bounds(s.center, e * 2);
-                    default:
-                        return new Bounds(new Vector3(0, s.planeY, 0), new Vector3(float.PositiveInfinity, 0, float.PositiveInfinity));
-                }
-            }
-        }
 
-        public Vector3 ClosestPoint(Vector3 position) => TryShape(out var s) ? s.Closest(position) : position;
 
         internal static float MaxAbs(float a, float b) => System.MathF.Max(System.MathF.Abs(a), System.MathF.Abs(b));
 
@@ -272,7 +240,6 @@ namespace UnityEngine
         public float height { get; set; } = 2f;
         public float skinWidth { get; set; } = 0.08f;
         public float slopeLimit { get; set; } = 45f;
-        public float stepOffset { get; set; } = 0.3f;
         internal override bool TryShape(out WorldShape shape) { shape = CapsuleShape(center, radius, height, 1); return true; }
     }
 
@@ -323,17 +290,6 @@ namespace UnityEngine
 
         public bool isGrounded => GroundHit(out _);
 
-        /// <summary>Revolutions per minute implied by the body's velocity along the wheel's heading (no spin is simulated).</summary>
-        public float rpm
-        {
-            get
-            {
-                var body = attachedRigidbody;
-                if (body == null) return 0;
-                var heading = transform.rotation * Quaternion.Euler(0, steerAngle, 0) * Vector3.forward;
-                return Vector3.Dot(body.GetPointVelocity(WorldCenter), heading) / (2 * Mathf.PI * radius) * 60f;
-            }
-        }
 
         /// <summary>Centre lowered to the contact (or hanging at full suspension travel), turned by the steer angle.</summary>
         public void GetWorldPose(out Vector3 pos, out Quaternion quat)
@@ -348,7 +304,6 @@ namespace UnityEngine
     /// <summary>Keeps the velocities and settings it is given and records forces/torques (no integration).</summary>
     public class Rigidbody : Component
     {
-        bool sleeping;
         public Vector3 velocity { get; set; }
         public Vector3 angularVelocity { get; set; }
         public float mass { get; set; } = 1f;
@@ -356,9 +311,7 @@ namespace UnityEngine
         public float angularDrag { get; set; } = 0.05f;
         public float maxAngularVelocity { get; set; } = 7f;
         public Vector3 centerOfMass { get; set; }
-        public Vector3 worldCenterOfMass => transform.TransformPoint(centerOfMass);
         public bool isKinematic { get; set; }
-        public bool useGravity { get; set; } = true;
         public CollisionDetectionMode collisionDetectionMode { get; set; }
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
@@ -368,19 +321,9 @@ namespace UnityEngine
         /// <summary>Sum of the torques given during the current frame (values as passed, whatever the ForceMode).</summary>
         public Vector3 LastTorque { get; internal set; }
 
-        public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force) { LastForce += force; sleeping = false; }
-        public void AddTorque(Vector3 torque, ForceMode mode = ForceMode.Force) { LastTorque += torque; sleeping = false; }
-        public void AddForceAtPosition(Vector3 force, Vector3 position, ForceMode mode = ForceMode.Force)
-        {
-            AddForce(force, mode);
-            AddTorque(Vector3.Cross(position - worldCenterOfMass, force), mode);
-        }
-        public void MovePosition(Vector3 position) => this.position = position;
-        public void MoveRotation(Quaternion rotation) => this.rotation = rotation;
-        public Vector3 GetPointVelocity(Vector3 worldPoint) => velocity + Vector3.Cross(angularVelocity, worldPoint - worldCenterOfMass);
-        public void WakeUp() => sleeping = false;
-        public void Sleep() => sleeping = true;
-        public bool IsSleeping() => sleeping;
+        public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force) => LastForce += force;
+        public void AddTorque(Vector3 torque, ForceMode mode = ForceMode.Force) => LastTorque += torque;
+        public void WakeUp() { }
     }
 
     public struct ContactPairHeader
@@ -398,19 +341,11 @@ namespace UnityEngine
     {
         public ContactPairHeader m_Header;
         public ContactPair m_Pair;
-        public Collision() { }
         public Collision(Collider collider, Vector3 impulse, Vector3 relativeVelocity)
         {
-            this.collider = collider;
             m_Pair.ImpulseSum = impulse;
             m_Header.m_RelativeVelocity = relativeVelocity;
         }
-        public Collider collider { get; set; }
-        public Vector3 impulse => m_Pair.ImpulseSum;
-        public Vector3 relativeVelocity => m_Header.m_RelativeVelocity;
-        public GameObject gameObject => collider?.gameObject;
-        public Transform transform => collider?.transform;
-        public Rigidbody rigidbody => collider?.attachedRigidbody;
     }
 
     public struct RaycastHit
@@ -419,8 +354,6 @@ namespace UnityEngine
         public Vector3 normal { get; set; }
         public float distance { get; set; }
         public Collider collider { get; internal set; }
-        public Transform transform => collider?.transform;
-        public Rigidbody rigidbody => collider?.attachedRigidbody;
     }
 
     public static class Physics
@@ -462,9 +395,6 @@ namespace UnityEngine
             return new Il2CppReferenceArray<Collider>(result.ToArray());
         }
 
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = Mathf.Infinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Cast(origin, direction, maxDistance, layerMask, queryTriggerInteraction).Count > 0;
 
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
@@ -488,8 +418,6 @@ namespace UnityEngine
             return n;
         }
 
-        public static Il2CppReferenceArray<Collider> OverlapBox(Vector3 center, Vector3 halfExtents) =>
-            OverlapBox(center, halfExtents, Quaternion.identity);
         public static Il2CppReferenceArray<Collider> OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation,
             int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
             Overlap(WorldShape.Box(center, orientation, halfExtents), layerMask, queryTriggerInteraction);
@@ -498,8 +426,5 @@ namespace UnityEngine
             int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
             Overlap(WorldShape.Capsule(point0, point1, radius), layerMask, queryTriggerInteraction);
 
-        public static Il2CppReferenceArray<Collider> OverlapSphere(Vector3 position, float radius,
-            int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Overlap(WorldShape.Capsule(position, position, radius), layerMask, queryTriggerInteraction);
     }
 }

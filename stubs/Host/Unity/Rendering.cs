@@ -9,7 +9,6 @@ namespace UnityEngine
     public class Renderer : Component
     {
         Material[] materialList = System.Array.Empty<Material>();
-        bool materialInstanced;
         Bounds? localBoundsOverride;
         internal MaterialPropertyBlock block = new();
         internal Dictionary<int, MaterialPropertyBlock> materialBlocks = new();
@@ -18,7 +17,6 @@ namespace UnityEngine
         public bool forceRenderingOff { get; set; }
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
-        public bool isVisible => enabled && !forceRenderingOff && gameObject != null && gameObject.activeInHierarchy;
 
         public Material sharedMaterial
         {
@@ -34,22 +32,6 @@ namespace UnityEngine
         {
             get => new(materialList);
             set => materialList = value == null ? System.Array.Empty<Material>() : (Material[])value.Items.Clone();
-        }
-        /// <summary>This renderer's own copy of its first material (made on first use).</summary>
-        public Material material
-        {
-            get
-            {
-                if (!materialInstanced && sharedMaterial != null)
-                {
-                    var copy = Instantiate(sharedMaterial);
-                    copy.name = sharedMaterial.name + " (Instance)";
-                    sharedMaterial = copy;
-                    materialInstanced = true;
-                }
-                return sharedMaterial;
-            }
-            set { sharedMaterial = value; materialInstanced = true; }
         }
 
         public Bounds localBounds { get => localBoundsOverride ?? MeshBounds(); set => localBoundsOverride = value; }
@@ -77,12 +59,6 @@ namespace UnityEngine
         {
             if (!materialBlocks.TryGetValue(materialIndex, out var b)) materialBlocks[materialIndex] = b = new MaterialPropertyBlock();
             b.CopyFrom(properties);
-        }
-        public bool HasPropertyBlock()
-        {
-            if (!block.isEmpty) return true;
-            foreach (var b in materialBlocks.Values) if (!b.isEmpty) return true;
-            return false;
         }
 
         internal override void AfterClone(Object source)
@@ -113,7 +89,6 @@ namespace UnityEngine
     {
         Transform[] boneList = System.Array.Empty<Transform>();
         public Mesh sharedMesh { get; set; }
-        public Transform rootBone { get; set; }
         public Il2CppReferenceArray<Transform> bones
         {
             get => new(boneList);
@@ -125,7 +100,6 @@ namespace UnityEngine
     public class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 
     public class Mesh : Object
@@ -165,19 +139,6 @@ namespace UnityEngine
                 while (subMeshes.Count < value) subMeshes.Add(System.Array.Empty<int>());
                 if (value >= 0 && subMeshes.Count > value) subMeshes.RemoveRange(value, subMeshes.Count - value);
             }
-        }
-        public Il2CppStructArray<int> GetTriangles(int subMesh) => new(subMeshes[subMesh]);
-        public void SetTriangles(Il2CppStructArray<int> indices, int subMesh)
-        {
-            if (subMesh >= subMeshes.Count) subMeshCount = subMesh + 1;
-            subMeshes[subMesh] = Copy(indices);
-        }
-
-        public void Clear()
-        {
-            vertexList = System.Array.Empty<Vector3>(); normalList = System.Array.Empty<Vector3>(); uvList = System.Array.Empty<Vector2>();
-            subMeshes = new() { System.Array.Empty<int>() };
-            bounds = default;
         }
 
         public void RecalculateBounds()
@@ -306,24 +267,16 @@ namespace UnityEngine
 
     public class Shader : Object
     {
-        sealed record Spec(string[] Colors, (string Name, float Value)[] Floats, string[] Textures, int Queue);
+        sealed record Spec(string[] Properties, int Queue);
 
-        // The shaders the mod and the scene ask Shader.Find for, with the properties each declares.
+        // The shaders the mod and the scene ask Shader.Find for, with the properties of each that they ask about.
         static readonly Dictionary<string, Spec> table = new()
         {
-            ["Universal Render Pipeline/Lit"] = new(new[] { "_BaseColor", "_EmissionColor", "_SpecColor" },
-                new[] { ("_Metallic", 0f), ("_Smoothness", 0.5f), ("_Surface", 0f), ("_Blend", 0f), ("_SrcBlend", 1f), ("_DstBlend", 0f),
-                    ("_ZWrite", 1f), ("_Cull", 2f), ("_Cutoff", 0.5f), ("_AlphaClip", 0f) },
-                new[] { "_BaseMap", "_BumpMap", "_EmissionMap" }, 2000),
-            ["Universal Render Pipeline/Unlit"] = new(new[] { "_BaseColor" },
-                new[] { ("_Surface", 0f), ("_SrcBlend", 1f), ("_DstBlend", 0f), ("_ZWrite", 1f), ("_Cull", 2f) }, new[] { "_BaseMap" }, 2000),
-            ["Standard"] = new(new[] { "_Color", "_EmissionColor" },
-                new[] { ("_Metallic", 0f), ("_Glossiness", 0.5f), ("_Mode", 0f), ("_SrcBlend", 1f), ("_DstBlend", 0f), ("_ZWrite", 1f), ("_Cutoff", 0.5f) },
-                new[] { "_MainTex", "_BumpMap", "_EmissionMap" }, 2000),
-            ["Unlit/Color"] = new(new[] { "_Color" }, System.Array.Empty<(string, float)>(), System.Array.Empty<string>(), 2000),
-            ["Sprites/Default"] = new(new[] { "_Color" }, System.Array.Empty<(string, float)>(), new[] { "_MainTex" }, 3000),
-            ["UI/Default"] = new(new[] { "_Color" }, System.Array.Empty<(string, float)>(), new[] { "_MainTex" }, 3000),
-            ["TextMeshPro/Distance Field"] = new(new[] { "_FaceColor", "_OutlineColor" }, new[] { ("_OutlineWidth", 0f) }, new[] { "_MainTex" }, 3000),
+            ["Universal Render Pipeline/Lit"] = new(new[] { "_BaseColor", "_EmissionColor", "_Metallic", "_Smoothness", "_Surface", "_SrcBlend", "_DstBlend", "_ZWrite", "_Cull" }, 2000),
+            ["Standard"] = new(new[] { "_Color", "_EmissionColor", "_Metallic", "_Glossiness", "_Mode", "_SrcBlend", "_DstBlend", "_ZWrite" }, 2000),
+            ["Unlit/Color"] = new(new[] { "_Color" }, 2000),
+            ["Sprites/Default"] = new(new[] { "_Color" }, 3000),
+            ["TextMeshPro/Distance Field"] = new(System.Array.Empty<string>(), 3000),
         };
         static readonly Dictionary<string, Shader> loaded = new();
         static readonly Dictionary<string, int> ids = new();
@@ -347,26 +300,14 @@ namespace UnityEngine
         internal static string NameOf(int id) { foreach (var p in ids) if (p.Value == id) return p.Key; return null; }
 
         public int renderQueue => spec.Queue;
-        public bool isSupported => true;
 
-        internal bool Has(int id)
-        {
-            var n = NameOf(id);
-            return n != null && (System.Array.IndexOf(spec.Colors, n) >= 0 || System.Array.IndexOf(spec.Textures, n) >= 0 || DefaultFloat(n).HasValue);
-        }
-        internal Color DefaultColor(int id) => NameOf(id) == "_EmissionColor" ? Color.black : Color.white;
-        internal float? DefaultFloat(string name)
-        {
-            foreach (var f in spec.Floats) if (f.Name == name) return f.Value;
-            return null;
-        }
+        internal bool Has(int id) => NameOf(id) is { } n && System.Array.IndexOf(spec.Properties, n) >= 0;
     }
 
     public class Material : Object
     {
         Dictionary<int, Color> colors = new();
         Dictionary<int, float> floats = new();
-        Dictionary<int, Texture> textures = new();
         List<string> keywords = new();
         int queue = -1;
 
@@ -374,13 +315,6 @@ namespace UnityEngine
         {
             if (shader is null) throw new System.ArgumentNullException(nameof(shader), "Value cannot be null.");
             this.shader = shader;
-        }
-        public Material(Material source)
-        {
-            shader = source.shader;
-            name = source.name;
-            colors = new(source.colors); floats = new(source.floats); textures = new(source.textures);
-            keywords = new(source.keywords); queue = source.queue;
         }
 
         static Material defaultMaterial;
@@ -390,115 +324,64 @@ namespace UnityEngine
         public Shader shader { get; set; }
         public int renderQueue { get => queue >= 0 ? queue : shader.renderQueue; set => queue = value; }
 
-        public Color color
-        {
-            get => GetColor(HasProperty("_BaseColor") ? "_BaseColor" : "_Color");
-            set => SetColor(HasProperty("_BaseColor") ? "_BaseColor" : "_Color", value);
-        }
-        public Texture mainTexture
-        {
-            get => GetTexture(HasProperty("_BaseMap") ? "_BaseMap" : "_MainTex");
-            set => SetTexture(HasProperty("_BaseMap") ? "_BaseMap" : "_MainTex", value);
-        }
-
         public bool HasProperty(string name) => HasProperty(Shader.PropertyToID(name));
         public bool HasProperty(int nameID) => shader != null && shader.Has(nameID);
 
         public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
         public void SetColor(int nameID, Color value) => colors[nameID] = value;
-        public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
-        public Color GetColor(int nameID) => colors.TryGetValue(nameID, out var c) ? c : HasProperty(nameID) ? shader.DefaultColor(nameID) : default;
 
         public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
         public void SetFloat(int nameID, float value) => floats[nameID] = value;
-        public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
-        public float GetFloat(int nameID) => floats.TryGetValue(nameID, out var f) ? f : shader?.DefaultFloat(Shader.NameOf(nameID)) ?? 0;
-        public void SetInt(string name, int value) => SetFloat(name, value);
-        public int GetInt(string name) => (int)GetFloat(name);
-
-        public void SetTexture(string name, Texture value) => textures[Shader.PropertyToID(name)] = value;
-        public Texture GetTexture(string name) => textures.TryGetValue(Shader.PropertyToID(name), out var t) ? t : null;
 
         public void EnableKeyword(string keyword) { if (!keywords.Contains(keyword)) keywords.Add(keyword); }
-        public void DisableKeyword(string keyword) => keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
-        public string[] shaderKeywords => keywords.ToArray();
     }
 
-    /// <summary>Per-renderer property overrides (colours and floats); a Renderer keeps a copy of the block it is given.</summary>
+    /// <summary>Per-renderer property overrides (colours); a Renderer keeps a copy of the block it is given.</summary>
     public class MaterialPropertyBlock : Il2CppSystem.Object
     {
         readonly Dictionary<int, Color> colors = new();
-        readonly Dictionary<int, float> floats = new();
 
-        public bool isEmpty => colors.Count == 0 && floats.Count == 0;
-        public void Clear() { colors.Clear(); floats.Clear(); }
+        public void Clear() => colors.Clear();
         public void SetColor(int nameID, Color value) => colors[nameID] = value;
         public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
         public Color GetColor(int nameID) => colors.TryGetValue(nameID, out var c) ? c : default;
         public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
-        public bool HasColor(int nameID) => colors.ContainsKey(nameID);
-        public bool HasColor(string name) => HasColor(Shader.PropertyToID(name));
-        public void SetFloat(int nameID, float value) => floats[nameID] = value;
-        public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
-        public float GetFloat(int nameID) => floats.TryGetValue(nameID, out var f) ? f : 0;
-        public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
 
         internal void CopyFrom(MaterialPropertyBlock other)
         {
             Clear();
             if (other == null) return;
             foreach (var p in other.colors) colors[p.Key] = p.Value;
-            foreach (var p in other.floats) floats[p.Key] = p.Value;
         }
     }
 
     public class Texture : Object
     {
-        public int width { get; protected set; }
-        public int height { get; protected set; }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public TextureWrapMode wrapMode { get; set; } = TextureWrapMode.Repeat;
     }
 
     public class Texture2D : Texture
     {
-        Color32[] pixels;
-        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
-        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
-        {
-            this.width = width; this.height = height; format = textureFormat;
-            pixels = new Color32[width * height];
-        }
-        public TextureFormat format { get; }
-        public bool isReadable { get; private set; } = true;
+        readonly int pixelCount;
+        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) => pixelCount = width * height;
         public void SetPixels32(Il2CppStructArray<Color32> colors)
         {
-            if (colors == null || colors.Length != pixels.Length) throw new System.ArgumentException("SetPixels32: wrong number of pixels.");
-            pixels = (Color32[])colors.Items.Clone();
+            if (colors == null || colors.Length != pixelCount) throw new System.ArgumentException("SetPixels32: wrong number of pixels.");
         }
-        public Il2CppStructArray<Color32> GetPixels32() => new(pixels);
-        public void SetPixel(int x, int y, Color color) => pixels[y * width + x] = color;
-        public Color GetPixel(int x, int y) => pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
-        public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { if (makeNoLongerReadable) isReadable = false; }
+        public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
     }
 
     public class Sprite : Object
     {
         Sprite() { }
-        public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-        public Vector2 pivot { get; private set; }
-        public float pixelsPerUnit { get; private set; }
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f) =>
-            new() { texture = texture, rect = rect, pivot = pivot, pixelsPerUnit = pixelsPerUnit };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f) => new();
     }
 
     public class Light : Behaviour
     {
         public float intensity { get; set; } = 1f;
         public float range { get; set; } = 10f;
-        public float spotAngle { get; set; } = 30f;
         public Color color { get; set; } = Color.white;
     }
 
@@ -509,19 +392,12 @@ namespace UnityEngine
 
     public class ParticleSystem : Component
     {
-        public bool isPlaying { get; private set; }
-        public void Play() => isPlaying = true;
-        public void Stop() => isPlaying = false;
+        public void Stop() { }
     }
 
     public class AudioSource : Behaviour
     {
-        public float volume { get; set; } = 1f;
-        public float pitch { get; set; } = 1f;
-        public bool loop { get; set; }
-        public bool isPlaying { get; private set; }
-        public void Play() => isPlaying = true;
-        public void Stop() => isPlaying = false;
+        public void Stop() { }
     }
 
     public class RuntimeAnimatorController : Object { }
@@ -530,7 +406,6 @@ namespace UnityEngine
     {
         public RuntimeAnimatorController runtimeAnimatorController { get; set; }
         public bool applyRootMotion { get; set; }
-        public float speed { get; set; } = 1f;
         /// <summary>True once the animator has a controller on an active object.</summary>
         public bool isInitialized => runtimeAnimatorController != null && gameObject != null && gameObject.activeInHierarchy;
     }
@@ -538,20 +413,7 @@ namespace UnityEngine
     public class Camera : Behaviour
     {
         public float fieldOfView { get; set; } = 60f;
-        public float nearClipPlane { get; set; } = 0.3f;
-        public float farClipPlane { get; set; } = 1000f;
-        public int pixelWidth => Screen.width;
-        public int pixelHeight => Screen.height;
 
-        /// <summary>The first enabled camera on an active object.</summary>
-        public static Camera main
-        {
-            get
-            {
-                foreach (var o in LiveObjects()) if (o is Camera c && c.isActiveAndEnabled) return c;
-                return null;
-            }
-        }
 
         /// <summary>Perspective projection to pixels (origin bottom-left); z is the depth in front of the camera.</summary>
         public Vector3 WorldToScreenPoint(Vector3 position)
@@ -567,7 +429,6 @@ namespace UnityEngine
     {
         public RenderMode renderMode { get; set; } = RenderMode.ScreenSpaceOverlay;
         public Camera worldCamera { get; set; }
-        public int sortingOrder { get; set; }
         internal override void OnAttached() => gameObject.AddComponent<RectTransform>();
     }
 
@@ -575,8 +436,6 @@ namespace UnityEngine
     {
         public float alpha { get; set; } = 1f;
         public bool ignoreParentGroups { get; set; }
-        public bool interactable { get; set; } = true;
-        public bool blocksRaycasts { get; set; } = true;
     }
 
     public class CanvasRenderer : Component
@@ -584,7 +443,6 @@ namespace UnityEngine
         float alpha = 1f;
         public bool cull { get; set; }
         public float GetAlpha() => alpha;
-        public void SetAlpha(float value) => alpha = value;
     }
 }
 
@@ -593,7 +451,6 @@ namespace UnityEngine.UI
     public class Graphic : Behaviour
     {
         public Color color { get; set; } = Color.white;
-        public bool raycastTarget { get; set; } = true;
         /// <summary>The nearest Canvas on this object or a parent.</summary>
         public Canvas canvas => GetComponentInParent<Canvas>(true);
         public CanvasRenderer canvasRenderer => GetComponent<CanvasRenderer>();

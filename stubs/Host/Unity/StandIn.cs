@@ -27,7 +27,7 @@ namespace StandIn
     /// <summary>The player's keyboard and controls. Keyboard.current reads the keys; the game's GameInput reads MotionAxis and Jump.</summary>
     public static class Input
     {
-        static readonly HashSet<Key> held = new(), wentDown = new(), wentUp = new(), tapped = new();
+        static readonly HashSet<Key> held = new(), wentDown = new(), tapped = new();
 
         /// <summary>Steering/throttle axis (x: steer, y: throttle), as the game's GameInput.MotionAxis.</summary>
         public static Vector2 MotionAxis { get; set; }
@@ -38,7 +38,7 @@ namespace StandIn
         public static void Press(Key key) { Hold(key); tapped.Add(key); }
         /// <summary>Down until Release; wasPressedThisFrame during the next frame.</summary>
         public static void Hold(Key key) { if (held.Add(key)) wentDown.Add(key); tapped.Remove(key); }
-        public static void Release(Key key) { if (held.Remove(key)) wentUp.Add(key); tapped.Remove(key); }
+        public static void Release(Key key) { held.Remove(key); tapped.Remove(key); }
         /// <summary>Lets go of every key and control.</summary>
         public static void ReleaseAll()
         {
@@ -49,13 +49,11 @@ namespace StandIn
 
         public static bool IsDown(Key key) => held.Contains(key);
         public static bool WentDown(Key key) => wentDown.Contains(key);
-        public static bool WentUp(Key key) => wentUp.Contains(key);
 
         internal static void EndFrame()
         {
             wentDown.Clear();
-            wentUp.Clear();
-            foreach (var key in tapped) if (held.Remove(key)) wentUp.Add(key);
+            foreach (var key in tapped) held.Remove(key);
             tapped.Clear();
         }
     }
@@ -130,7 +128,6 @@ namespace StandIn
         public static void Frame()
         {
             Time.frameCount++;
-            Time.unscaledDeltaTime = DeltaTime;
             Time.unscaledTime += DeltaTime;
             Time.fixedDeltaTime = DeltaTime;
             Time.deltaTime = DeltaTime * Time.timeScale;
@@ -156,12 +153,6 @@ namespace StandIn
             Input.EndFrame();
         }
 
-        /// <summary>Runs count frames.</summary>
-        public static void Frames(int count) { for (int i = 0; i < count; i++) Frame(); }
-
-        /// <summary>Runs frames for the given seconds of game time (at least one).</summary>
-        public static void Run(float seconds) => Frames(System.Math.Max(1, (int)System.MathF.Ceiling(seconds / DeltaTime - 1e-4f)));
-
         static bool Active(MonoBehaviour b, bool needEnabled) =>
             !b.destroyed && b.gameObject is { } go && !go.destroyed && go.activeInHierarchy && (!needEnabled || b.enabled);
 
@@ -185,11 +176,6 @@ namespace StandIn
             catch (TargetInvocationException e) { Report(e.InnerException ?? e, behaviour.GetType().Name + "." + method); }
         }
 
-        /// <summary>Like Unity's SendMessage: calls the method on every behaviour of the object that has it (e.g. OnCollisionEnter).</summary>
-        public static void Send(GameObject target, string method, params object[] args)
-        {
-            foreach (var b in target.GetComponents<MonoBehaviour>()) Invoke(b, method, args);
-        }
 
         static void Call(System.Action action, string where)
         {

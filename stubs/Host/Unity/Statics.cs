@@ -9,10 +9,7 @@ namespace UnityEngine
         public static float time { get; internal set; }
         public static float unscaledTime { get; internal set; }
         public static float deltaTime { get; internal set; } = 0.02f;
-        public static float unscaledDeltaTime { get; internal set; } = 0.02f;
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float fixedTime => time;
-        public static float realtimeSinceStartup => unscaledTime;
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; internal set; }
     }
@@ -26,35 +23,19 @@ namespace UnityEngine
     public static class Application
     {
         public static bool isFocused { get; set; } = true;
-        public static bool isPlaying => true;
-        public static int targetFrameRate { get; set; } = -1;
     }
 
-    /// <summary>Seeded, so runs repeat (InitState reseeds).</summary>
+    /// <summary>Seeded, so runs repeat.</summary>
     public static class Random
     {
-        static System.Random rng = new(12345);
-        public static void InitState(int seed) => rng = new System.Random(seed);
+        static readonly System.Random rng = new(12345);
         /// <summary>Integer in [min, max) (min when max &lt;= min).</summary>
         public static int Range(int minInclusive, int maxExclusive) => maxExclusive <= minInclusive ? minInclusive : rng.Next(minInclusive, maxExclusive);
-        /// <summary>Float in [min, max].</summary>
-        public static float Range(float minInclusive, float maxInclusive) => minInclusive + (float)rng.NextDouble() * (maxInclusive - minInclusive);
-        public static float value => (float)rng.NextDouble();
     }
 
     public static class ColorUtility
     {
         public static string ToHtmlStringRGBA(Color color) { Color32 c = color; return $"{c.r:X2}{c.g:X2}{c.b:X2}{c.a:X2}"; }
-        public static string ToHtmlStringRGB(Color color) { Color32 c = color; return $"{c.r:X2}{c.g:X2}{c.b:X2}"; }
-        public static bool TryParseHtmlString(string html, out Color color)
-        {
-            color = default;
-            var s = html?.TrimStart('#');
-            if (s == null || (s.Length != 6 && s.Length != 8) || !uint.TryParse(s, System.Globalization.NumberStyles.HexNumber, null, out var v)) return false;
-            if (s.Length == 6) v = (v << 8) | 0xFF;
-            color = new Color32((byte)(v >> 24), (byte)(v >> 16), (byte)(v >> 8), (byte)v);
-            return true;
-        }
     }
 
     public static class RectTransformUtility

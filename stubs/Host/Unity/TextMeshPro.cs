@@ -5,9 +5,9 @@ using UnityEngine;
 
 namespace Il2CppTMPro
 {
-    public enum TextWrappingModes { NoWrap, Normal, PreserveWhitespace, PreserveWhitespaceNoWrap }
-    public enum TextOverflowModes { Overflow, Ellipsis, Masking, Truncate, ScrollRect, Page, Linked }
-    public enum TextAlignmentOptions { TopLeft, Top, TopRight, Left, Center, Right, BottomLeft, Bottom, BottomRight }
+    public enum TextWrappingModes { NoWrap, Normal }
+    public enum TextOverflowModes { Overflow }
+    public enum TextAlignmentOptions { TopLeft, Center }
 
     public class TMP_FontAsset : ScriptableObject
     {
