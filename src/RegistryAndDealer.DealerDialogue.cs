@@ -20,7 +20,6 @@ namespace ScheduleIBikePack
             dealerDialogues.TryGetValue(id, out var existing);
             if (existing != null && IsDealerDialogueReady(existing))
             {
-                existing.Handler = handler;
                 ApplyConversationReferences(existing);
                 LinkBikeMenu(existing);
                 return true;
