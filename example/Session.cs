@@ -89,7 +89,7 @@ public sealed class Session
             case "roll": bike.transform.rotation = Quaternion.AngleAxis(F(a[1]), Heading(bike)) * Quaternion.LookRotation(Heading(bike), Vector3.up); break;
             case "crash": Crash(bike, F(a[1])); break;
             case "equip": Equip(a[1]); break;
-            case "fuel": FuelSystem(bike).GetType().GetField("fuelLevel").SetValue(FuelSystem(bike), F(a[1])); break;
+            case "fuel": var fuel = FuelSystem(bike); fuel.GetType().GetField("fuelLevel").SetValue(fuel, F(a[1])); break;
             case "pref": Preference(a[1], a[2], a[3]); break;
             case "save": World.Save(savePath); Output.Print("[Host] Saved to " + savePath); break;
             case "reload":
@@ -178,7 +178,7 @@ public sealed class Session
         var wheels = bike.GetComponentsInChildren<WheelCollider>(true);
         var drive = bike.driveWheels[0];
         var steer = bike.steerWheels[0];
-        var model = Find(t, bike.vehicleCode + "_CustomMotorcycleModel") ?? Find(t, bike.vehicleCode + "_Model");
+        var model = bike.vehicleModel != null ? bike.vehicleModel.transform : null;
         var steering = model != null ? Find(model, "Steering") : null;
         var rearVisual = model != null ? Find(model, "RearWheel") : null;
         var seat = model != null ? Find(model, "RiderSeat") : null;

@@ -24,20 +24,18 @@ public sealed class Game : IDisposable
     public static readonly string[] BuyMaduro =
         ["frames 60", "talk", "choose I'd like to buy a bike.", "choose s1_offroad_motorcycle", "choose CONFIRM_YES", "choose BUY_ONLINE", "frames 5"];
     readonly int start;
-    public readonly string SavePath;
     static Session shared;
-    public Session Session => shared;
 
     public Game(bool fuelMod = false, string save = null, params string[] commands)
     {
         Output.Echo = false;
         start = Output.Lines.Count;
-        SavePath = save ?? Path.Combine(Path.GetTempPath(), "bikepack-" + Guid.NewGuid() + ".txt");
-        if (shared == null) shared = new Session(fuelMod, SavePath);
+        save ??= Path.Combine(Path.GetTempPath(), "bikepack-" + Guid.NewGuid() + ".txt");
+        if (shared == null) shared = new Session(fuelMod, save);
         else
         {
             if (fuelMod && !shared.FuelModLoaded) shared.LoadFuelMod();
-            shared.Load(SavePath);
+            shared.Load(save);
         }
         Run(commands);
     }
@@ -48,7 +46,7 @@ public sealed class Game : IDisposable
     public string Run(params string[] commands)
     {
         int mark = Output.Lines.Count;
-        foreach (var command in commands) Session.Run(command);
+        foreach (var command in commands) shared.Run(command);
         return string.Join("\n", Output.Lines.Skip(mark));
     }
 

@@ -35,9 +35,8 @@ namespace StandIn
         public static Jeremy Jeremy { get; private set; }
         public static PlayerCamera Camera { get; private set; }
         public static InteractionManager Interaction { get; private set; }
-        public static Canvas Hud { get; private set; }
-        public static LoadManager Loader { get; private set; }
-        public static Scene Scene { get; private set; }
+        static LoadManager Loader;
+        static Scene Scene;
 
         static HashSet<int> preexisting = new();
 
@@ -114,8 +113,7 @@ namespace StandIn
 
             // HUD: an overlay canvas with an image in the bottom-left quarter; the default TMP font.
             var hud = new GameObject("HUD");
-            Hud = hud.AddComponent<Canvas>();
-            Hud.renderMode = RenderMode.ScreenSpaceOverlay;
+            hud.AddComponent<Canvas>().renderMode = RenderMode.ScreenSpaceOverlay;
             hud.AddComponent<HUD>();
             BuildHudImage(hud.transform);
             var font = ScriptableObject.CreateInstance<TMP_FontAsset>();
@@ -173,7 +171,7 @@ namespace StandIn
             TMP_Settings.defaultFontAsset = null;
             Player.Local = null;
             Player.PlayerList = new Il2CppSystem.Collections.Generic.List<Player>();
-            Player = null; Manager = null; Money = null; Dealership = null; Jeremy = null; Camera = null; Interaction = null; Hud = null; Loader = null;
+            Player = null; Manager = null; Money = null; Dealership = null; Jeremy = null; Camera = null; Interaction = null; Loader = null;
             Engine.UnloadScene(Scene);
             Scene = default;
             IsLoaded = false;

@@ -181,7 +181,6 @@ namespace UnityEngine
         internal override void DestroyNow()
         {
             if (this is Transform && go is { destroyed: false, dying: false }) return; // a Transform goes only with its GameObject
-            if (this is MonoBehaviour mb && mb.awoken) StandIn.Engine.Invoke(mb, "OnDestroy");
             go?.components.Remove(this);
             base.DestroyNow();
         }

@@ -64,10 +64,6 @@ namespace StandIn
         /// <summary>Seconds per frame (also Time.fixedDeltaTime).</summary>
         public static float DeltaTime { get; set; } = 0.02f;
         public static readonly List<MelonMod> Mods = new();
-        /// <summary>Exceptions thrown by behaviours or mods during frames (each also printed as "[Exception] ...").</summary>
-        public static readonly List<System.Exception> Errors = new();
-        /// <summary>Rethrow such exceptions after reporting them (default false: report and go on, as Unity does).</summary>
-        public static bool ThrowExceptions { get; set; }
 
         // ---- scenes ----
         sealed class SceneInfo { public string Name; public int BuildIndex; public bool Loaded; }
@@ -156,23 +152,23 @@ namespace StandIn
         static bool Active(MonoBehaviour b, bool needEnabled) =>
             !b.destroyed && b.gameObject is { } go && !go.destroyed && go.activeInHierarchy && (!needEnabled || b.enabled);
 
-        static readonly Dictionary<(System.Type, string, int), MethodInfo> methods = new();
+        static readonly Dictionary<(System.Type, string), MethodInfo> methods = new();
 
-        static MethodInfo Find(System.Type type, string name, int argCount)
+        static MethodInfo Find(System.Type type, string name)
         {
-            if (methods.TryGetValue((type, name, argCount), out var found)) return found;
+            if (methods.TryGetValue((type, name), out var found)) return found;
             for (var t = type; found == null && t != null && t != typeof(MonoBehaviour); t = t.BaseType)
                 foreach (var m in t.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                    if (m.Name == name && m.GetParameters().Length == argCount && !m.ContainsGenericParameters) { found = m; break; }
-            return methods[(type, name, argCount)] = found;
+                    if (m.Name == name && m.GetParameters().Length == 0 && !m.ContainsGenericParameters) { found = m; break; }
+            return methods[(type, name)] = found;
         }
 
-        /// <summary>Calls the behaviour's method of that name (any visibility, declared on its type or a base) if it has one.</summary>
-        public static void Invoke(MonoBehaviour behaviour, string method, params object[] args)
+        /// <summary>Calls the behaviour's parameterless method of that name (any visibility, declared on its type or a base) if it has one.</summary>
+        static void Invoke(MonoBehaviour behaviour, string method)
         {
-            var m = Find(behaviour.GetType(), method, args?.Length ?? 0);
+            var m = Find(behaviour.GetType(), method);
             if (m == null) return;
-            try { m.Invoke(behaviour, args); }
+            try { m.Invoke(behaviour, null); }
             catch (TargetInvocationException e) { Report(e.InnerException ?? e, behaviour.GetType().Name + "." + method); }
         }
 
@@ -185,9 +181,7 @@ namespace StandIn
 
         static void Report(System.Exception e, string where)
         {
-            Errors.Add(e);
             Output.Print($"[Exception] {where}: {e}");
-            if (ThrowExceptions) System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(e).Throw();
         }
     }
 }
