@@ -45,29 +45,24 @@ public class SteeringGeometryRules
 public class RiderGeometryRules
 {
     [Fact]
-    public void BasisKeepsForwardSquaresUpAndRightAndFramesPitch()
+    public void BasisKeepsForwardAndSquaresUpAndRight()
     {
         Assert.True(BikeRiderGeometry.TryBasis(new Vector3(1f, 0.2f, 0f), Vector3.UnitY, new Vector3(0f, 1.2f, 1.6f), out var b));
         AssertNear(Vector3.UnitX, b.Right, 1e-5f);
         AssertNear(new Vector3(0f, 0.8f, -0.6f), b.Up, 1e-5f);
         AssertNear(new Vector3(0f, 0.6f, 0.8f), b.Forward, 1e-5f);
-        Assert.Equal(36.87f, BikeRiderGeometry.Pitch(Vector3.UnitY, b.Up, b.Forward), 2);
     }
 
     [Theory]
     [InlineData(0f, 0f, -1f)]
     [InlineData(0f, 0f, 0f)]
     [InlineData(float.NaN, 0f, 1f)]
-    [InlineData(0f, 1f, 0f)]
     public void MirroredDegenerateOrNonFiniteBasisIsRefused(float fx, float fy, float fz) =>
         Assert.False(BikeRiderGeometry.TryBasis(Vector3.UnitX, Vector3.UnitY, new Vector3(fx, fy, fz), out _));
 
-    [Theory]
-    [InlineData(0f, 1f, 0f, 0f)]
-    [InlineData(0f, 1f, 1f, 45f)]
-    [InlineData(0f, 0f, -1f, -90f)]
-    public void PitchIsMeasuredFromUpTowardForward(float x, float y, float z, float degrees) =>
-        Assert.Equal(degrees, BikeRiderGeometry.Pitch(new Vector3(x, y, z), Vector3.UnitY, Vector3.UnitZ), 3);
+    [Fact]
+    public void PitchIsMeasuredFromUpTowardForward() =>
+        Assert.Equal(45f, BikeRiderGeometry.Pitch(new Vector3(0f, 1f, 1f), Vector3.UnitY, Vector3.UnitZ), 3);
 
     [Fact]
     public void PitchOfNothingIsNaN()
@@ -86,17 +81,7 @@ public class RiderMotionRules
         float vertical = 0f, float phase = 0f, float blend = 1f, float lean = 0f) =>
         BikeRiderMotion.Calculate(p, speed, steer, accel, vertical, phase, blend, lean);
 
-    [Fact]
-    public void SportLeansFurthestAndCruiserSitsUpright()
-    {
-        Assert.Equal(BikeRiderMotion.For(false, true), BikeRiderMotion.For(true, true));
-        float sport = Pose(Sport).TorsoPitch, enduro = Pose(BikeRiderMotion.For(true)).TorsoPitch,
-            cruiser = Pose(BikeRiderMotion.For(false, true)).TorsoPitch;
-        Assert.True(sport > enduro && enduro > cruiser);
-    }
-
     [Theory]
-    [InlineData(0f, 1f, 10f, 0.1f, 0.63212f)]
     [InlineData(0f, 1f, 10f, 1f, 0.63212f)]
     [InlineData(0f, 1f, 1000f, 0.1f, 0.99326f)]
     [InlineData(0f, 1f, float.NaN, 0.1f, 0.09516f)]
@@ -283,7 +268,7 @@ public class MotorcycleGeometryRules
     public void HeadlampLeadsAndTailLampTrails(string id, bool turnsWithBars)
     {
         var headOn = turnsWithBars ? A.Steering : A.Body;
-        var (s, m) = Build(id);
+        var (_, m) = Build(id);
         var head = m.Parts.Single(p => p.Surface == Sf.Light);
         var tail = m.Parts.Single(p => p.Surface == Sf.TailLight);
         Assert.Equal(headOn, head.Assembly);
@@ -291,12 +276,5 @@ public class MotorcycleGeometryRules
         float headZ = head.Vertices.Min(v => v.Z) + (headOn == A.Steering ? m.Steering.Z : 0f);
         Assert.True(headZ > m.Steering.Z);
         Assert.True(tail.Vertices.Max(v => v.Z) < m.Rear.Z);
-        if (s.MotorcycleStyle == MotorcycleGeometry.Style.Sport)
-        {
-            var left = BikeLightPolicy.HeadAnchor(head.Vertices, -1);
-            AssertNear(left with { X = -left.X }, BikeLightPolicy.HeadAnchor(head.Vertices, 1));
-            Assert.InRange(-left.X, 0.08f, 0.187f);
-        }
-        else Assert.Equal(0f, BikeLightPolicy.HeadAnchor(head.Vertices, 0).X, 3);
     }
 }

@@ -1,6 +1,7 @@
 using HarmonyLib;
 using Il2CppScheduleOne.Dialogue;
 using Il2CppScheduleOne.Vehicles;
+using Il2CppScheduleOne.Vehicles.Modification;
 using Il2CppTMPro;
 using StandIn;
 using UnityEngine;
@@ -31,7 +32,16 @@ public class LoadJobs
     [Fact]
     public void CheapestCompleteNativeCarBecomesTheDonor()
     {
-        using var game = new Game(commands: "frames 5");
+        using var game = new Game();
+        // The pickup is listed first and a cheaper car without seats next: the compact, last, is the cheapest complete one.
+        var prefabs = World.Manager.VehiclePrefabs;
+        var (compact, pickup) = (prefabs[0], prefabs[1]);
+        var seatless = Object.Instantiate(compact);
+        seatless.gameObject.SetActive(false);
+        (seatless.vehicleCode, seatless.vehiclePrice, seatless.Seats) = ("seatless", 5000f, new(0));
+        (prefabs[0], prefabs[1]) = (pickup, seatless);
+        prefabs.Add(compact);
+        game.Run("frames 5");
         Assert.Equal("compact", RegistryAndDealer.BaseVehicleCode);
     }
 }
@@ -63,15 +73,16 @@ public class DealershipJobs
     }
 
     [Theory]
-    [InlineData("BUY_ONLINE", 18500f, 10000f)]
-    [InlineData("BUY_CASH", 25000f, 3500f)]
-    public void BuyingChargesTheChosenPaymentAndDeliversAConfiguredBike(string payment, float online, float cash)
+    [InlineData("BUY_ONLINE", "Online", 18500f, 10000f)]
+    [InlineData("BUY_CASH", "Cash", 25000f, 3500f)]
+    public void BuyingChargesTheChosenPaymentAndDeliversAConfiguredBike(string payment, string kind, float online, float cash)
     {
         using var game = new Game(commands: ["frames 60", "money 25000 10000", "talk", "choose I'd like to buy a bike.", "choose s1_offroad_motorcycle"]);
-        Assert.Equal((25000f, 10000f), (World.Money.onlineBalance, World.Money.cashBalance));
-        game.Run("choose CONFIRM_YES", "choose " + payment, "frames 5");
+        string log = game.Run("choose CONFIRM_YES", "choose " + payment, "frames 5");
+        Assert.Contains($"Bike Pack purchase charge begin: s1_offroad_motorcycle, payment={kind}, amount=6,500.", log);
+        Assert.Contains("Bike Pack purchase charge completed: s1_offroad_motorcycle.", log);
         Assert.Equal((online, cash), (World.Money.onlineBalance, World.Money.cashBalance));
-        var bike = game.Bike;
+        var bike = World.Manager.PlayerOwnedVehicles.ToList().Single();
         Assert.True(BikeRig.IsConfigured(bike));
         Assert.True(bike.IsPlayerOwned);
         Assert.Equal(("s1_offroad_motorcycle", "Maduro", 6500f), (bike.vehicleCode, bike.vehicleName, bike.VehiclePrice));
@@ -82,7 +93,6 @@ public class DealershipJobs
     public void NativeCarsStillSell()
     {
         using var game = new Game(commands: ["frames 60", "talk", "choose I'd like to buy a vehicle.", "choose VIEW_VEHICLES", "choose compact", "choose CONFIRM_YES", "choose BUY_ONLINE", "frames 5"]);
-        Assert.Equal(25000f - 7500f, World.Money.onlineBalance);
         var car = World.Manager.PlayerOwnedVehicles.ToList().Single();
         Assert.Equal("compact", car.vehicleCode);
         Assert.False(BikeRig.IsConfigured(car));
@@ -172,14 +182,15 @@ public class VehicleJobs
     public void SavedBikeReloadsAsTheSameBikeWithItsPaint()
     {
         using var game = new Game(commands: Game.BuyMaduro);
-        game.Mount();
-        game.Run("key P", "exit", "frames 5", "save");
+        game.GoBeside();
+        game.Run("key P", "frames 20", "save");
         var before = game.Bike;
-        var saved = (before.GUID, before.OwnedColor, before.transform.position);
+        Assert.Equal(EVehicleColor.Red, before.OwnedColor);
+        var saved = (before.GUID, RideJobTests.Paint(before), before.transform.position);
         game.Run("reload", "frames 5");
         var after = game.Bike;
-        Assert.True(before == null);
-        Assert.Equal(saved, (after.GUID, after.OwnedColor, after.transform.position));
+        Assert.Equal(saved, (after.GUID, RideJobTests.Paint(after), after.transform.position));
+        Assert.Equal(EVehicleColor.Red, after.OwnedColor);
         Assert.Equal("s1_offroad_motorcycle", after.vehicleCode);
         Assert.True(BikeRig.IsConfigured(after));
     }

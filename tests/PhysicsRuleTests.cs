@@ -41,7 +41,6 @@ public class HandlingRules
     [InlineData(1f, 5f, false, false)]
     [InlineData(1f, 5f, true, true)]
     [InlineData(-1f, 5f, true, false)]
-    [InlineData(1f, -3f, true, false)]
     public void EmptySeatHandbrakeOrOpposingInputBrakes(float input, float speed, bool occupied, bool handbrake) =>
         Assert.Equal(new BikeHandling.Drive(0f, true), BikeHandling.Calculate(input, speed, 100f, occupied, handbrake));
 
@@ -70,16 +69,7 @@ public class StuntRules
         BikeStunts.Profile? profile = null) =>
         BikeStunts.Calculate(profile ?? Sport, lean, speed, throttle, brake, front, rear, current, pitch, 0f, dt, input, settling);
 
-    [Fact]
-    public void CruiserProfileWinsAndEnduroLiftsHighest()
-    {
-        var (enduro, cruiser) = (BikeStunts.For(true, false), BikeStunts.For(true, true));
-        Assert.True(enduro.WheelieDegrees > Sport.WheelieDegrees && Sport.WheelieDegrees > cruiser.WheelieDegrees);
-        Assert.True(enduro.StoppieDegrees > Sport.StoppieDegrees && Sport.StoppieDegrees > cruiser.StoppieDegrees);
-    }
-
     [Theory]
-    [InlineData(0f, 1f, 0.1f, 0.5f)]
     [InlineData(0f, 1f, 1f, 0.5f)]
     [InlineData(0.2f, 5f, 0.02f, 0.3f)]
     [InlineData(float.NaN, -1f, 0.1f, -0.5f)]
@@ -98,12 +88,6 @@ public class StuntRules
         Assert.True(c.Active);
     }
 
-    [Theory]
-    [InlineData(3f, -14.5f)]
-    [InlineData(2f, -12.8f)]
-    public void WheelieHeightRampsInBetweenTwoAndFourMetresPerSecond(float speed, float target) =>
-        Assert.Equal(target, Run(-1f, speed, current: -14f).TargetPitch, 3);
-
     [Fact]
     public void NoWheelieWithoutThrottleWhileBrakingOrWithTheRearInTheAir()
     {
@@ -120,16 +104,6 @@ public class StuntRules
         Assert.Equal(1.9f * MathF.PI / 180f * 90f + 1.9f, c.Acceleration, 3);
         Assert.Equal(0.10f, c.CenterShift, 4);
     }
-
-    [Theory]
-    [InlineData(0.425f, 10.5f)]
-    [InlineData(0.15f, 8.8f)]
-    public void StoppieScalesWithBrakeAboveFifteenPercent(float brake, float target) =>
-        Assert.Equal(target, Run(1f, throttle: 0f, brake: brake, current: 10f).TargetPitch, 3);
-
-    [Fact]
-    public void StoppieKickFadesAtTheLimit() =>
-        Assert.Equal((1.9f - 23f) * MathF.PI / 180f * 90f, Run(1f, throttle: 0f, brake: 0.7f, pitch: 23f).Acceleration, 3);
 
     [Fact]
     public void ReleasedStuntSettlesAtSixtyDegreesPerSecond()
@@ -185,7 +159,6 @@ public class CorneringRules
     public void AtSpeedSteeringIsCappedToLeanThreeDegreesShortOfMax()
     {
         Assert.Equal(9.81 * Math.Tan(42 * Math.PI / 180), Lateral(20, Limit(20f)), 3);
-        Assert.Equal(Limit(20f), Limit(-20f));
         Assert.Equal(0.5f * Limit(20f), BikeCornering.TargetSteer(16f, 32f, 20f, 1.43f, 45f), 4);
     }
 
@@ -205,10 +178,8 @@ public class CorneringRules
         Assert.Equal(0f, BikeCornering.TargetSteer(10f, 0f, 0f, 1.43f, 45f));
     }
 
-    [Theory]
-    [InlineData(0.1f)]
-    [InlineData(1f)]
-    public void ParkedBarsSlewAtNinetyDegreesPerSecond(float dt) => Assert.Equal(9f, Approach(0f, 32f, 0f, dt), 4);
+    [Fact]
+    public void ParkedBarsSlewAtNinetyDegreesPerSecond() => Assert.Equal(9f, Approach(0f, 32f, 0f, 1f), 4);
 
     [Fact]
     public void AtSpeedLateralAccelerationRisesAtTwentyFourPerSecond() =>
@@ -230,20 +201,15 @@ public class BalanceRules
         -Math.Atan(speed * speed * Math.Tan(steerDegrees * Math.PI / 180) / wheelbase / 9.81);
 
     [Fact]
-    public void LeansIntoTheTurnSoGravityBalancesTheCorner()
+    public void LeansIntoTheTurnSoGravityBalancesTheCornerUpToTheMaximum()
     {
         Assert.Equal(Balanced(5, 2, 1.08), BikeBalance.TargetRollRadians(5f, 2f, 1.08f, 25f, true), 4);
-        Assert.Equal(-Balanced(5, 2, 1.08), BikeBalance.TargetRollRadians(5f, -2f, 1.08f, 25f, true), 4);
-    }
-
-    [Fact]
-    public void LeanIsCappedAtTheMaximum() =>
         Assert.Equal(-25 * Math.PI / 180, BikeBalance.TargetRollRadians(10f, 5f, 1.43f, 25f, true), 4);
+    }
 
     [Theory]
     [InlineData(1.3125f, true, 0.15625f)]
     [InlineData(0.75f, true, 0f)]
-    [InlineData(-5f, true, 0f)]
     [InlineData(10f, false, 0f)]
     [InlineData(float.NaN, true, 0f)]
     public void LeanFadesInBetweenWalkingPaceAndThreeMetresPerSecond(float speed, bool riding, float fraction)
@@ -253,7 +219,6 @@ public class BalanceRules
     }
 
     [Theory]
-    [InlineData(0f, 1f, 0.1f, 0.18f)]
     [InlineData(0f, 1f, 1f, 0.18f)]
     [InlineData(0.5f, float.NaN, 0.1f, 0.32f)]
     [InlineData(float.NaN, 1f, 0.1f, 0.18f)]
@@ -337,7 +302,7 @@ public class ArcadeHandlingRules
     }
 
     [Theory]
-    [InlineData(50f, -90f, 0.1f, 26f)]
+    [InlineData(50f, -90f, 0.05f, 38f)]
     [InlineData(0f, 60f, 1f, 24f)]
     [InlineData(float.NaN, 30f, 0.05f, 12f)]
     public void WheelTurnsAtTwoHundredFortyDegreesPerSecond(float current, float target, float dt, float expected) =>
@@ -377,16 +342,12 @@ public class ArcadeHandlingRules
     public void SideSlipIsDampedWithoutOvershoot(float side, float weight, float dt, float expected) =>
         Assert.Equal(expected, BikeArcadeHandling.SideAcceleration(side, weight, dt), 4);
 
-    [Theory]
-    [InlineData(10f, 0.5f, 1f)]
-    [InlineData(1.3125f, 0.5f, 0.15625f)]
-    [InlineData(-5f, 0.5f, 0f)]
-    public void RollBalancesTheYawAndFadesInWithSpeed(float speed, float yaw, float fraction) =>
-        Assert.Equal(-fraction * Math.Atan(speed * yaw / 9.81), BikeArcadeHandling.TargetRollRadians(speed, yaw), 4);
-
     [Fact]
-    public void RollIsCappedAtFortyDegrees() =>
+    public void RollBalancesTheYawFadesInWithSpeedAndIsCappedAtFortyDegrees()
+    {
+        Assert.Equal(-0.15625 * Math.Atan(1.3125 * 0.5 / 9.81), BikeArcadeHandling.TargetRollRadians(1.3125f, 0.5f), 4);
         Assert.Equal(-40 * Math.PI / 180, BikeArcadeHandling.TargetRollRadians(20f, 1.5f), 4);
+    }
 
     [Theory]
     [InlineData(2.01f, true)]

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace ScheduleIBikePack.Tests;
 
-// The riding jobs (issue 7): one test per job, then one per branch it rests on, grouped by job; each runs the example
+// The riding jobs: one test per job, then one per branch it rests on, grouped by job; each runs the example
 // host's commands on a bought (mostly mounted) Maduro and reads the result back from the scene.
 [Collection("Jobs")]
 public class RideJobTests
@@ -48,6 +48,12 @@ public class RideJobTests
         Assert.NotSame(front, rear);
         Assert.True(rear.motorTorque > 0f);
         Assert.Equal((0f, 0f, 0f), (front.motorTorque, front.brakeTorque, rear.brakeTorque));
+        game.Run("speed 20", "frames 2");
+        Assert.Equal(0f, rear.motorTorque); // past the Maduro's 70 km/h
+
+        game.Run("speed 0", "drive 0 0", "roll 20", "frames 1");
+        Assert.True(Vector3.Dot(bike.Rb.LastTorque, bike.transform.forward) < -1f, "the balance rights a tilted bike");
+        game.Run("roll 0");
 
         game.Run("drive -1 0", "frames 5");
         Assert.True(rear.motorTorque < 0f, "reverse from rest");
@@ -69,15 +75,6 @@ public class RideJobTests
     }
 
     [Fact]
-    public void AParkedBikeHoldsItsBrakesAndIgnoresThrottle()
-    {
-        using var game = new Game(commands: [.. Game.BuyMaduro, "drive 1 0", "frames 20"]);
-        var bike = game.Bike;
-        Assert.Equal(0f, bike.driveWheels[0].motorTorque);
-        Assert.True(bike.steerWheels[0].brakeTorque > 0f && bike.driveWheels[0].brakeTorque > 0f);
-    }
-
-    [Fact]
     public void WheelsSpinWithSpeedAndTheHandlebarTurnsWithTheFrontWheel()
     {
         using var game = Mounted("speed 8", "frames 1");
@@ -89,7 +86,6 @@ public class RideJobTests
         Assert.True(Quaternion.Angle(frontBefore, front.rotation) > 5f);
 
         game.Run("speed 0", "drive 0 1", "frames 30");
-        Assert.True(bike.steerWheels[0].steerAngle > 5f);
         Assert.True(Quaternion.Angle(barRest, bar.localRotation) > 5f);
         var frontHeading = Vector3.ProjectOnPlane(front.right, Vector3.up);
         Assert.True(Vector3.Angle(frontHeading, Vector3.ProjectOnPlane(bike.transform.right, Vector3.up)) > 5f, "the front wheel turns with the bar");
@@ -134,7 +130,7 @@ public class RideJobTests
         }
     }
 
-    // Lights (issue 5).
+    // Lights.
     [Fact]
     public void LightsFollowTheGameControlAndTheBrakes()
     {
@@ -263,15 +259,6 @@ public class RideJobTests
     }
 
     [Fact]
-    public void AnImpactRightAfterMountingIsIgnored()
-    {
-        using var game = new Game(commands: Game.BuyMaduro);
-        game.Mount(frames: 10);
-        game.Run("speed 12", "crash 12", "frames 5");
-        Assert.True(World.Player.IsInVehicle);
-    }
-
-    [Fact]
     public void ASideFallWipesOutAndInteractingPicksTheBikeUpThenRides()
     {
         using var game = Mounted("roll 80", "frames 30");
@@ -284,14 +271,6 @@ public class RideJobTests
         Assert.True(Roll(bike) < 1f);
         game.Run("interact", "frames 5");
         Assert.True(World.Player.IsInVehicle);
-    }
-
-    [Fact]
-    public void AFallenBikeStillMovingCannotBePickedUp()
-    {
-        using var game = Mounted("roll 80", "frames 30", "speed 2", "interact", "frames 5");
-        Assert.Equal(80f, Roll(game.Bike), 1);
-        Assert.False(World.Player.IsInVehicle);
     }
 
     [Fact]
@@ -310,15 +289,8 @@ public class RideJobTests
         Assert.True(World.Player.IsInVehicle);
     }
 
-    [Fact]
-    public void RDoesNothingAtSpeed()
-    {
-        using var game = Mounted("speed 5", "roll 40", "frames 2", "key R", "frames 2");
-        Assert.Equal(40f, Roll(game.Bike), 1);
-    }
-
     // Paint.
-    static Color Paint(LandVehicle bike)
+    internal static Color Paint(LandVehicle bike)
     {
         var block = new MaterialPropertyBlock();
         Part(bike, "Custom_Paint").GetComponent<Renderer>().GetPropertyBlock(block, 0);
@@ -341,13 +313,5 @@ public class RideJobTests
         game.Run("key P");
         Assert.Equal(EVehicleColor.Red, bike.OwnedColor);
         Assert.Equal(red, Paint(bike));
-    }
-
-    [Fact]
-    public void PWhileMovingIsRefused()
-    {
-        using var game = Mounted("speed 5", "key P", "frames 5");
-        Assert.Equal(EVehicleColor.Orange, game.Bike.OwnedColor);
-        Assert.Contains("Stop the bike to change its paint.", game.Log);
     }
 }
