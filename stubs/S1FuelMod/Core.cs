@@ -1,5 +1,5 @@
-// Plain stand-in for S1FuelMod (not that mod's code): a small working replacement written from the
-// Motorcycle Pack's reflection call sites (BikeFuelCompatibility.TryBind) and the project's issue 6.
+// Plain stand-in for S1FuelMod (not that mod's code): its Core (with the fuel system manager) and the Harmony patch that
+// gives a vehicle with an empty tank no throttle, written from the Motorcycle Pack's reflection call sites (BikeFuelCompatibility.TryBind).
 using HarmonyLib;
 using Il2CppScheduleOne.Vehicles;
 using MelonLoader;

@@ -1,5 +1,5 @@
-// Plain stand-in for S1FuelMod (not that mod's code): fuel systems per vehicle, keyed by the vehicle's GUID,
-// written from the Motorcycle Pack's reflection call sites (BikeFuelCompatibility.TryBind) and the project's issue 6.
+// Plain stand-in for S1FuelMod (not that mod's code): fuel systems per vehicle, keyed by the vehicle's GUID, its
+// refuel interactable and gas can, written from the Motorcycle Pack's reflection call sites (BikeFuelCompatibility.TryBind).
 using System.Collections.Generic;
 using Il2CppScheduleOne.Interaction;
 using Il2CppScheduleOne.ItemFramework;

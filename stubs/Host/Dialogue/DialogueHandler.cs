@@ -1,5 +1,5 @@
-// Plain stand-in for the host (not the game's code): the dialogue engine, written from the mod's call sites
-// and the plain work described in the project's issue 4. The UI is console lines through StandIn.Output.
+// Plain stand-in for the host (not the game's code): the dialogue engine (nodes, choices, branches and the handler's
+// hooks), written from the mod's call sites. The UI is console lines through StandIn.Output.
 using System.Runtime.CompilerServices;
 using StandIn;
 using UnityEngine;

@@ -1,5 +1,5 @@
 // Plain stand-in for the host (not the game's code): the vehicle salesman's dialogue handler with the plain
-// game behaviour for native cars, written from the mod's call sites and the project's issue 4.
+// game behaviour for native cars (price text, balance checks, purchase), written from the mod's call sites.
 using System.Runtime.CompilerServices;
 using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.Money;

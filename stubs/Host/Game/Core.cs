@@ -1,4 +1,5 @@
-// Plain stand-in for the host (the game's small services), written from the mod's call sites; not the game's code.
+// Plain stand-in for the host (the game's small services, and FishNet's NetworkObject and DespawnType), written from the
+// mod's call sites; not the game's or FishNet's code.
 using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.PlayerScripts;
 using UnityEngine;
@@ -205,7 +206,6 @@ namespace Il2CppScheduleOne.Money
     {
         public float onlineBalance;
         public float cashBalance;
-        public int CashSoundsPlayed;
 
         public void CreateOnlineTransaction(string transaction_Name, float unit_Amount, float quantity, string transaction_Note)
             => onlineBalance += unit_Amount * quantity;
@@ -213,7 +213,7 @@ namespace Il2CppScheduleOne.Money
         public void ChangeCashBalance(float change, bool visualizeChange = true, bool playCashSound = false)
             => cashBalance += change;
 
-        public void PlayCashSound() => CashSoundsPlayed++;
+        public void PlayCashSound() { }
     }
 }
 

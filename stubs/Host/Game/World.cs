@@ -1,5 +1,6 @@
 // Plain stand-in for the host (the game's scene and save, not the game's code): builds the scene the mod looks up
-// (issue 3 section 2), unloads it, and keeps a plain, readable save file.
+// (ground, dealership and Jeremy, managers, two native car prefabs, the local player, a HUD), unloads it, and keeps a
+// plain, readable save file.
 using System;
 using System.Collections.Generic;
 using System.Globalization;

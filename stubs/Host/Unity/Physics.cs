@@ -1,7 +1,7 @@
 // Plain stand-in for the host (Unity engine), written from the mod's call sites; not Unity's code.
 // Colliders, rigidbodies and physics queries. No simulation: queries test the enabled colliders of live, active objects
-// in world space (boxes exactly as oriented boxes; spheres/capsules/character controllers as capsules; a terrain as a
-// horizontal plane at its height). Rigidbodies keep what they are given; wheels keep their settings.
+// in world space (boxes exactly as oriented boxes; spheres/capsules/character controllers as capsules).
+// Rigidbodies keep what they are given; wheels keep their settings.
 using System.Collections.Generic;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 
@@ -10,11 +10,10 @@ namespace UnityEngine
     /// <summary>A collider's shape in world space.</summary>
     internal struct WorldShape
     {
-        public enum Kind { Box, Capsule, Plane }
+        public enum Kind { Box, Capsule }
         public Kind kind;
         public Vector3 center, ax, ay, az, half; // box
         public Vector3 a, b; public float r;    // capsule (a == b: sphere)
-        public float planeY;                     // plane
 
         public static WorldShape Box(Vector3 center, Quaternion rotation, Vector3 half) => new()
         {
@@ -34,12 +33,10 @@ namespace UnityEngine
                 case Kind.Box:
                     var l = ToBox(p);
                     return FromBox(new(Mathf.Clamp(l.x, -half.x, half.x), Mathf.Clamp(l.y, -half.y, half.y), Mathf.Clamp(l.z, -half.z, half.z)));
-                case Kind.Capsule:
+                default: // capsule
                     var s = ClosestOnSegment(a, b, p);
                     var d = p - s;
                     return d.magnitude <= r ? p : s + d.normalized * r;
-                default:
-                    return p.y <= planeY ? p : new Vector3(p.x, planeY, p.z);
             }
         }
         public float Distance(Vector3 p) => (p - Closest(p)).magnitude;
@@ -68,17 +65,8 @@ namespace UnityEngine
         {
             if (other.kind == Kind.Capsule) return SegmentDistance(other.a, other.b) <= other.r;
             if (kind == Kind.Capsule) return other.SegmentDistance(a, b) <= r;
-            if (kind == Kind.Plane) return other.LowestY() <= planeY;
-            if (other.kind == Kind.Plane) return LowestY() <= other.planeY;
             return BoxesOverlap(this, other);
         }
-
-        float LowestY() => kind switch
-        {
-            Kind.Box => center.y - System.MathF.Abs(ax.y) * half.x - System.MathF.Abs(ay.y) * half.y - System.MathF.Abs(az.y) * half.z,
-            Kind.Capsule => System.MathF.Min(a.y, b.y) - r,
-            _ => planeY
-        };
 
         static bool BoxesOverlap(WorldShape p, WorldShape q)
         {
@@ -125,7 +113,7 @@ namespace UnityEngine
                     normal = (hitAxis == 0 ? ax : hitAxis == 1 ? ay : az) * sign;
                     return true;
                 }
-                case Kind.Capsule:
+                default: // capsule
                 {
                     Vector3 a = this.a, b = this.b; float r = this.r;
                     if ((o - ClosestOnSegment(a, b, o)).magnitude < r) return false;
@@ -151,14 +139,6 @@ namespace UnityEngine
                     }
                     if (best > max) return false;
                     distance = best; normal = bestNormal;
-                    return true;
-                }
-                default:
-                {
-                    if (o.y < planeY || d.y >= -1e-9f) return false;
-                    var t = (planeY - o.y) / d.y;
-                    if (t > max) return false;
-                    distance = t; normal = Vector3.up;
                     return true;
                 }
             }
@@ -243,15 +223,8 @@ namespace UnityEngine
         internal override bool TryShape(out WorldShape shape) { shape = CapsuleShape(center, radius, height, 1); return true; }
     }
 
-    /// <summary>Ground: stands in as a horizontal plane at the object's height, solid below.</summary>
-    public class TerrainCollider : Collider
-    {
-        internal override bool TryShape(out WorldShape shape)
-        {
-            shape = new WorldShape { kind = WorldShape.Kind.Plane, planeY = transform.position.y };
-            return true;
-        }
-    }
+    /// <summary>Terrain ground: the mod only tests for it and nothing here creates one, so it has no shape.</summary>
+    public class TerrainCollider : Collider { }
 
     /// <summary>A wheel: keeps its settings, is grounded when a ray down from its centre meets ground, and reports its pose. Queries never hit it.</summary>
     public class WheelCollider : Collider

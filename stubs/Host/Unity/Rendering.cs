@@ -119,27 +119,10 @@ namespace UnityEngine
         public Il2CppStructArray<Vector3> normals { get => new(normalList); set => normalList = Copy(value); }
         public Il2CppStructArray<Vector2> uv { get => new(uvList); set => uvList = Copy(value); }
         public Il2CppStructArray<Matrix4x4> bindposes { get => new(bindposeList); set => bindposeList = Copy(value); }
-        public Il2CppStructArray<int> triangles
-        {
-            get
-            {
-                var all = new List<int>();
-                foreach (var s in subMeshes) all.AddRange(s);
-                return new(all.ToArray());
-            }
-            set => subMeshes = new() { Copy(value) };
-        }
+        public Il2CppStructArray<int> triangles { set => subMeshes = new() { Copy(value) }; }
         static T[] Copy<T>(Il2CppStructArray<T> a) where T : struct => a == null ? System.Array.Empty<T>() : (T[])a.Items.Clone();
 
-        public int subMeshCount
-        {
-            get => subMeshes.Count;
-            set
-            {
-                while (subMeshes.Count < value) subMeshes.Add(System.Array.Empty<int>());
-                if (value >= 0 && subMeshes.Count > value) subMeshes.RemoveRange(value, subMeshes.Count - value);
-            }
-        }
+        public int subMeshCount => subMeshes.Count;
 
         public void RecalculateBounds()
         {
@@ -197,8 +180,6 @@ namespace UnityEngine
                         b.Quad(n * 0.5f, u * 0.5f, v * 0.5f, n);
                     }
                     break;
-                case PrimitiveType.Plane: b.Quad(Vector3.zero, Vector3.right * 5, Vector3.forward * 5, Vector3.up); break;
-                case PrimitiveType.Quad: b.Quad(Vector3.zero, Vector3.right * 0.5f, Vector3.up * 0.5f, Vector3.back); break;
                 case PrimitiveType.Sphere: b.Sphere(0.5f, 12, 8); break;
                 default: b.Cylinder(0.5f, 2f, 16); break; // Cylinder, and Capsule drawn plainly as one
             }
@@ -267,16 +248,16 @@ namespace UnityEngine
 
     public class Shader : Object
     {
-        sealed record Spec(string[] Properties, int Queue);
+        sealed record Spec(string[] Properties);
 
         // The shaders the mod and the scene ask Shader.Find for, with the properties of each that they ask about.
         static readonly Dictionary<string, Spec> table = new()
         {
-            ["Universal Render Pipeline/Lit"] = new(new[] { "_BaseColor", "_EmissionColor", "_Metallic", "_Smoothness", "_Surface", "_SrcBlend", "_DstBlend", "_ZWrite", "_Cull" }, 2000),
-            ["Standard"] = new(new[] { "_Color", "_EmissionColor", "_Metallic", "_Glossiness", "_Mode", "_SrcBlend", "_DstBlend", "_ZWrite" }, 2000),
-            ["Unlit/Color"] = new(new[] { "_Color" }, 2000),
-            ["Sprites/Default"] = new(new[] { "_Color" }, 3000),
-            ["TextMeshPro/Distance Field"] = new(System.Array.Empty<string>(), 3000),
+            ["Universal Render Pipeline/Lit"] = new(new[] { "_BaseColor", "_EmissionColor", "_Metallic", "_Smoothness", "_Surface", "_SrcBlend", "_DstBlend", "_ZWrite", "_Cull" }),
+            ["Standard"] = new(new[] { "_Color", "_EmissionColor", "_Metallic", "_Glossiness", "_Mode", "_SrcBlend", "_DstBlend", "_ZWrite" }),
+            ["Unlit/Color"] = new(new[] { "_Color" }),
+            ["Sprites/Default"] = new(new[] { "_Color" }),
+            ["TextMeshPro/Distance Field"] = new(System.Array.Empty<string>()),
         };
         static readonly Dictionary<string, Shader> loaded = new();
         static readonly Dictionary<string, int> ids = new();
@@ -299,8 +280,6 @@ namespace UnityEngine
         }
         internal static string NameOf(int id) { foreach (var p in ids) if (p.Value == id) return p.Key; return null; }
 
-        public int renderQueue => spec.Queue;
-
         internal bool Has(int id) => NameOf(id) is { } n && System.Array.IndexOf(spec.Properties, n) >= 0;
     }
 
@@ -309,7 +288,6 @@ namespace UnityEngine
         Dictionary<int, Color> colors = new();
         Dictionary<int, float> floats = new();
         List<string> keywords = new();
-        int queue = -1;
 
         public Material(Shader shader)
         {
@@ -322,7 +300,7 @@ namespace UnityEngine
             defaultMaterial != null ? defaultMaterial : defaultMaterial = new Material(Shader.Find("Universal Render Pipeline/Lit")) { name = "Lit" };
 
         public Shader shader { get; set; }
-        public int renderQueue { get => queue >= 0 ? queue : shader.renderQueue; set => queue = value; }
+        public int renderQueue { get; set; }
 
         public bool HasProperty(string name) => HasProperty(Shader.PropertyToID(name));
         public bool HasProperty(int nameID) => shader != null && shader.Has(nameID);
