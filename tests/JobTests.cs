@@ -186,11 +186,10 @@ public class VehicleJobs
         game.Run("key P", "frames 20", "save");
         var before = game.Bike;
         Assert.Equal(EVehicleColor.Red, before.OwnedColor);
-        var saved = (before.GUID, RideJobTests.Paint(before), before.transform.position);
+        var saved = (before.GUID, before.OwnedColor, RideJobTests.Paint(before), before.transform.position);
         game.Run("reload", "frames 5");
         var after = game.Bike;
-        Assert.Equal(saved, (after.GUID, RideJobTests.Paint(after), after.transform.position));
-        Assert.Equal(EVehicleColor.Red, after.OwnedColor);
+        Assert.Equal(saved, (after.GUID, after.OwnedColor, RideJobTests.Paint(after), after.transform.position));
         Assert.Equal("s1_offroad_motorcycle", after.vehicleCode);
         Assert.True(BikeRig.IsConfigured(after));
     }

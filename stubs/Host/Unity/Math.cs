@@ -322,7 +322,7 @@ namespace UnityEngine
     {
         DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61
     }
-    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
+    public enum PrimitiveType { Sphere, Cylinder, Cube }
     public enum TextureFormat { RGBA32 = 4 }
     public enum FilterMode { Bilinear = 1 }
     public enum TextureWrapMode { Repeat, Clamp }

@@ -181,7 +181,7 @@ namespace UnityEngine
                     }
                     break;
                 case PrimitiveType.Sphere: b.Sphere(0.5f, 12, 8); break;
-                default: b.Cylinder(0.5f, 2f, 16); break; // Cylinder, and Capsule drawn plainly as one
+                default: b.Cylinder(0.5f, 2f, 16); break;
             }
             var mesh = new Mesh { name = type.ToString(), vertices = b.V.ToArray(), normals = b.N.ToArray(), uv = b.U.ToArray(), triangles = b.T.ToArray() };
             return primitives[type] = mesh;
@@ -248,29 +248,27 @@ namespace UnityEngine
 
     public class Shader : Object
     {
-        sealed record Spec(string[] Properties);
-
         // The shaders the mod and the scene ask Shader.Find for, with the properties of each that they ask about.
-        static readonly Dictionary<string, Spec> table = new()
+        static readonly Dictionary<string, string[]> table = new()
         {
-            ["Universal Render Pipeline/Lit"] = new(new[] { "_BaseColor", "_EmissionColor", "_Metallic", "_Smoothness", "_Surface", "_SrcBlend", "_DstBlend", "_ZWrite", "_Cull" }),
-            ["Standard"] = new(new[] { "_Color", "_EmissionColor", "_Metallic", "_Glossiness", "_Mode", "_SrcBlend", "_DstBlend", "_ZWrite" }),
-            ["Unlit/Color"] = new(new[] { "_Color" }),
-            ["Sprites/Default"] = new(new[] { "_Color" }),
-            ["TextMeshPro/Distance Field"] = new(System.Array.Empty<string>()),
+            ["Universal Render Pipeline/Lit"] = new[] { "_BaseColor", "_EmissionColor", "_Metallic", "_Smoothness", "_Surface", "_SrcBlend", "_DstBlend", "_ZWrite", "_Cull" },
+            ["Standard"] = new[] { "_Color", "_EmissionColor", "_Metallic", "_Glossiness", "_Mode", "_SrcBlend", "_DstBlend", "_ZWrite" },
+            ["Unlit/Color"] = new[] { "_Color" },
+            ["Sprites/Default"] = new[] { "_Color" },
+            ["TextMeshPro/Distance Field"] = System.Array.Empty<string>(),
         };
         static readonly Dictionary<string, Shader> loaded = new();
         static readonly Dictionary<string, int> ids = new();
 
-        Spec spec;
+        string[] properties;
         Shader() { }
 
         /// <summary>The shader of that name, or null when the table has none.</summary>
         public static Shader Find(string name)
         {
-            if (name == null || !table.TryGetValue(name, out var spec)) return null;
+            if (name == null || !table.TryGetValue(name, out var properties)) return null;
             if (loaded.TryGetValue(name, out var s) && s != null) return s;
-            return loaded[name] = new Shader { name = name, spec = spec, hideFlags = HideFlags.DontUnloadUnusedAsset };
+            return loaded[name] = new Shader { name = name, properties = properties, hideFlags = HideFlags.DontUnloadUnusedAsset };
         }
 
         public static int PropertyToID(string name)
@@ -280,7 +278,7 @@ namespace UnityEngine
         }
         internal static string NameOf(int id) { foreach (var p in ids) if (p.Value == id) return p.Key; return null; }
 
-        internal bool Has(int id) => NameOf(id) is { } n && System.Array.IndexOf(spec.Properties, n) >= 0;
+        internal bool Has(int id) => NameOf(id) is { } n && System.Array.IndexOf(properties, n) >= 0;
     }
 
     public class Material : Object
