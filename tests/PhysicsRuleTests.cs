@@ -81,11 +81,13 @@ public class StuntRules
     public void LeaningBackUnderThrottleLiftsTheFront()
     {
         var c = Run(lean: -1f);
-        // 45 deg/s for 0.02 s; 60 gain on the error plus a 9 * 0.9/12 takeoff kick
-        Assert.Equal(-0.9f, c.TargetPitch, 4);
-        Assert.Equal(-(0.9f * MathF.PI / 180f * 60f + 0.675f), c.Acceleration, 3);
+        // 95 deg/s for 0.02 s; 90 gain on the error plus a 12 * 1.9/12 takeoff kick
+        Assert.Equal(-1.9f, c.TargetPitch, 4);
+        Assert.Equal(-(1.9f * MathF.PI / 180f * 90f + 1.9f), c.Acceleration, 3);
         Assert.Equal(-0.10f, c.CenterShift, 4);
         Assert.True(c.Active);
+        // the kick fades out two degrees past the wheelie's height
+        Assert.Equal(MathF.PI, Run(-1f, current: -29f, pitch: -31f).Acceleration, 3);
     }
 
     [Fact]
@@ -100,8 +102,9 @@ public class StuntRules
     public void LeaningForwardOnTheBrakeLiftsTheRear()
     {
         var c = Run(lean: 1f, throttle: 0f, brake: 0.7f);
-        Assert.Equal(1.9f, c.TargetPitch, 4);
-        Assert.Equal(1.9f * MathF.PI / 180f * 90f + 1.9f, c.Acceleration, 3);
+        // 45 deg/s for 0.02 s; 60 gain on the error plus a 9 * 0.9/12 takeoff kick
+        Assert.Equal(0.9f, c.TargetPitch, 4);
+        Assert.Equal(0.9f * MathF.PI / 180f * 60f + 0.675f, c.Acceleration, 3);
         Assert.Equal(0.10f, c.CenterShift, 4);
     }
 

@@ -101,7 +101,7 @@ public class RideJobTests
         Assert.True(Pitch(bike) < 0f, "nose up");
         Assert.True(bike.Rb.centerOfMass.z < -0.1f, "weight back");
 
-        game.Run("release DownArrow", "drive -1 0", "hold UpArrow", "frames 20");
+        game.Run("release DownArrow", "drive -1 0", "hold UpArrow", "frames 40");
         Assert.Equal(1f, BikeRig.RiderLean(bike));
         Assert.True(bike.BrakesApplied);
         Assert.True(Pitch(bike) > 0f, "tail up");

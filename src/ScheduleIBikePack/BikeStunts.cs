@@ -88,7 +88,7 @@ internal static class BikeStunts
             currentTarget,
             -profile.WheelieDegrees,
             profile.StoppieDegrees);
-        bool wheelieEntry = request > 0f;
+        bool wheelieEntry = request < 0f;
         float pitchRate = Math.Min(deltaTime, 0.1f)
             * (request == 0f ? 60f : wheelieEntry ? 95f : 45f);
         float target = currentTarget + Math.Clamp(
@@ -110,7 +110,7 @@ internal static class BikeStunts
         if (wheelieEntry)
         {
             takeoffImpulse *= Math.Clamp(
-                (profile.StoppieDegrees + 2f - pitchDegrees) / 5f,
+                (profile.WheelieDegrees + 2f + pitchDegrees) / 5f,
                 0f,
                 1f);
         }

@@ -274,7 +274,7 @@ namespace ScheduleIBikePack
 
         private static TMP_FontAsset GetLabelFont()
         {
-            if (labelFont != null) return labelFont;
+            if (labelFont != null && labelFont.material != null) return labelFont;
             try
             {
                 labelFont = TMP_Settings.defaultFontAsset;
