@@ -3,7 +3,6 @@ using MelonLoader;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
-using Object = UnityEngine.Object;
 
 namespace ScheduleIBikePack;
 
@@ -66,17 +65,16 @@ internal static class BikeUiDiagnostics
             .FindObjectsOfTypeAll<Graphic>())
         {
             if (graphic == null
-                || !((Behaviour)graphic).enabled
-                || !((Component)graphic).gameObject.activeInHierarchy)
+                || !graphic.enabled
+                || !graphic.gameObject.activeInHierarchy)
             {
                 continue;
             }
-            Scene candidateScene = ((Component)graphic).gameObject.scene;
+            Scene candidateScene = graphic.gameObject.scene;
             if (!candidateScene.IsValid())
                 continue;
-            candidateScene = ((Component)graphic).gameObject.scene;
             if (!candidateScene.isLoaded
-                || !seen.Add(((Object)graphic).GetInstanceID()))
+                || !seen.Add(graphic.GetInstanceID()))
             {
                 continue;
             }
@@ -88,7 +86,7 @@ internal static class BikeUiDiagnostics
                 continue;
             Canvas canvas = graphic.canvas;
             if (canvas == null || !canvas.enabled
-                || !((Component)canvas).gameObject.activeInHierarchy
+                || !canvas.gameObject.activeInHierarchy
                 || canvas.renderMode == RenderMode.WorldSpace)
             {
                 continue;
@@ -99,7 +97,7 @@ internal static class BikeUiDiagnostics
                     && (renderer.cull
                         || renderer.GetAlpha() <= 0.005f))
                 || !ParentCanvasGroupsVisible(
-                    ((Component)graphic).transform))
+                    graphic.transform))
             {
                 continue;
             }
@@ -130,7 +128,7 @@ internal static class BikeUiDiagnostics
             count++;
             MelonLogger.Msg(
                 $"Bike HUD inspection [{count}]: {type} "
-                + $"path={Hierarchy(((Component)graphic).transform)} "
+                + $"path={Hierarchy(graphic.transform)} "
                 + $"px={Format(rect)} {asset} "
                 + $"canvas={canvas.renderMode}.");
             if (count >= MaxEntries)
@@ -148,10 +146,10 @@ internal static class BikeUiDiagnostics
             current = current.parent)
         {
             bool ignoreAncestors = false;
-            foreach (CanvasGroup group in ((Component)current)
+            foreach (CanvasGroup group in current
                 .GetComponents<CanvasGroup>())
             {
-                if (group == null || !((Behaviour)group).enabled)
+                if (group == null || !group.enabled)
                     continue;
                 if (group.alpha <= 0.005f)
                     return false;
@@ -219,7 +217,7 @@ internal static class BikeUiDiagnostics
         for (var current = transform; current != null && parts.Count < 16;
             current = current.parent)
         {
-            parts.Add(SafeName(((Object)current).name));
+            parts.Add(SafeName(current.name));
         }
         parts.Reverse();
         string result = string.Join("/", parts);
