@@ -16,13 +16,13 @@ using Object = UnityEngine.Object;
 
 namespace ScheduleIBikePack {
     internal static class BikeRig {
-        private static readonly System.Collections.Generic.Dictionary<int, Rig> rigs = new();
+        private static readonly Dictionary<int, Rig> rigs = new();
 
-        private static readonly System.Collections.Generic.List<int> deadRigs = new();
+        private static readonly List<int> deadRigs = new();
 
         private static int failures;
 
-        private static readonly System.Collections.Generic.Dictionary<int, (Collider Collider, bool Rough)> surfaceKinds = new();
+        private static readonly Dictionary<int, (Collider Collider, bool Rough)> surfaceKinds = new();
 
         private sealed class Rig {
             public LandVehicle Vehicle = null!;
@@ -90,7 +90,7 @@ namespace ScheduleIBikePack {
             public Quaternion VisualSteer = Quaternion.identity;
         }
 
-        public static void Initialize(global::HarmonyLib.Harmony harmony)
+        public static void Initialize(Harmony harmony)
         {
             Patch(harmony, typeof(LandVehicle), "ApplyThrottle", "Throttle");
             Patch(harmony, typeof(LandVehicle), "FixedUpdate", "FixedUpdate");
@@ -100,14 +100,14 @@ namespace ScheduleIBikePack {
             Patch(harmony, typeof(Wheel), "FixedUpdateWheel", "SkipNativeWheel");
             Patch(harmony, typeof(Wheel), "FakeWheelRotation", "SkipNativeWheel");
             Patch(harmony, typeof(Wheel), "SetPhysicsEnabled", "WheelPhysics");
-            harmony.Patch((System.Reflection.MethodBase)AccessTools.Method(typeof(LandVehicle), "Start"), null, new global::HarmonyLib.HarmonyMethod(typeof(BikeRig), "AfterStart"));
-            harmony.Patch((System.Reflection.MethodBase)AccessTools.Method(typeof(LandVehicle), "SetVisible"), null, new global::HarmonyLib.HarmonyMethod(typeof(BikeRig), "AfterVisibilityChanged"));
-            harmony.Patch((System.Reflection.MethodBase)AccessTools.Method(typeof(LandVehicle), "OnCollisionEnter"), null, new global::HarmonyLib.HarmonyMethod(typeof(BikeRig), "AfterCollision"));
+            harmony.Patch(AccessTools.Method(typeof(LandVehicle), "Start"), null, new HarmonyMethod(typeof(BikeRig), "AfterStart"));
+            harmony.Patch(AccessTools.Method(typeof(LandVehicle), "SetVisible"), null, new HarmonyMethod(typeof(BikeRig), "AfterVisibilityChanged"));
+            harmony.Patch(AccessTools.Method(typeof(LandVehicle), "OnCollisionEnter"), null, new HarmonyMethod(typeof(BikeRig), "AfterCollision"));
         }
 
-        private static void Patch(global::HarmonyLib.Harmony harmony, Type type, string method, string prefix)
+        private static void Patch(Harmony harmony, Type type, string method, string prefix)
         {
-            harmony.Patch(AccessTools.Method(type, method), new global::HarmonyLib.HarmonyMethod(typeof(BikeRig), prefix));
+            harmony.Patch(AccessTools.Method(type, method), new HarmonyMethod(typeof(BikeRig), prefix));
         }
 
         private static void AfterStart(LandVehicle __instance)
@@ -492,8 +492,8 @@ namespace ScheduleIBikePack {
             BikeRecovery.ObservePhysics(vehicle, naturalPitch, frontGrounded || rearGrounded, Time.fixedDeltaTime);
             var balanceAssist = BikeRecovery.ShouldBalance(vehicle);
             var controlsMotorcycle = (vehicle.IsOccupied || vehicle.overrideControls) && balanceAssist;
-            var typing = vehicle.State != null && vehicle.State.IsAcceptingInput;
-            var brake = vehicle.overrideControls ? vehicle.handbrakeOverride : vehicle.LocalPlayerIsDriver && typing && GameInput.GetButton(GameInput.ButtonCode.Jump);
+            var acceptingInput = vehicle.State != null && vehicle.State.IsAcceptingInput;
+            var brake = vehicle.overrideControls ? vehicle.handbrakeOverride : vehicle.LocalPlayerIsDriver && acceptingInput && GameInput.GetButton(GameInput.ButtonCode.Jump);
             var drive = BikeHandling.Calculate(
                 throttle, forward, rig.Spec.TopSpeed, controlsMotorcycle, brake);
             if (!BikeFuelCompatibility.AllowPropulsion(vehicle))
@@ -621,7 +621,7 @@ namespace ScheduleIBikePack {
             var frameUp = validGround ? Vector3.Dot(vehicle.transform.up, normal) : 0f;
             var rawSpeed = validGround ? Vector3.Dot(rb.velocity, forward) : 0f;
             var contact = bothGrounded && controlsMotorcycle && validGround && !impactBlock
-                && frameUp > 0.5736f;
+                && frameUp > BikeArcadeHandling.UprightThreshold;
             rig.ArcadeContactWeight = BikeArcadeHandling.ApproachContact(
                 rig.ArcadeContactWeight, contact, Time.fixedDeltaTime);
             if (!contact)
@@ -696,17 +696,17 @@ namespace ScheduleIBikePack {
             var castDistance = wheel.radius + wheel.suspensionDistance + 0.25f;
             var hits = Physics.RaycastNonAlloc(castOrigin + wheel.transform.up * 0.05f,
                 rayDirection, rig.GroundHits, castDistance, ~0, QueryTriggerInteraction.Ignore);
-            var unity = hits == rig.GroundHits.Length
+            var results = hits == rig.GroundHits.Length
                 ? Physics.RaycastAll(castOrigin + wheel.transform.up * 0.05f,
                     rayDirection, castDistance, ~0, QueryTriggerInteraction.Ignore) : rig.GroundHits;
-            if (hits == rig.GroundHits.Length) hits = unity.Length;
+            if (hits == rig.GroundHits.Length) hits = results.Length;
             for (var index = 0; index < hits; index++)
             {
-                var hit = unity[index];
+                var hit = results[index];
                 if (hit.collider == null || hit.collider.transform.IsChildOf(rig.Vehicle.transform)) continue;
                 if (Vector3.Dot(hit.normal, wheel.transform.up) < 0.2f) continue;
                 if (hit.distance >= nearest) continue;
-                nearest = hit.distance; normal = new Vector3(hit.normal.x, hit.normal.y, hit.normal.z); surface = hit.collider;
+                nearest = hit.distance; normal = hit.normal; surface = hit.collider;
             }
             return surface != null;
         }
