@@ -105,15 +105,15 @@ internal sealed class BikeRiderAnimation
             return state;
         }
 
-        var b = ik.references;
-        pelvis = Cache(b.pelvis ?? avatar.HipBone);
+        var references = ik.references;
+        pelvis = Cache(references.pelvis ?? avatar.HipBone);
         pelvisBindRecovered = pelvis != null && bind.ContainsKey(pelvis.Transform.Pointer);
         var spineBones = new List<BoneState>(3);
-        if (b.spine != null)
+        if (references.spine != null)
         {
-            for (int i = 0; i < b.spine.Length; i++)
+            for (int i = 0; i < references.spine.Length; i++)
             {
-                var state = Cache(b.spine[i]);
+                var state = Cache(references.spine[i]);
                 if (state != null && !spineBones.Contains(state)) spineBones.Add(state);
             }
         }
@@ -126,20 +126,20 @@ internal sealed class BikeRiderAnimation
         }
         spine = spineBones.ToArray();
 
-        head = Cache(b.head);
-        var headParent = b.head != null ? b.head.parent : null;
+        head = Cache(references.head);
+        var headParent = references.head != null ? references.head.parent : null;
         neck = headParent != null && !spine.Any(x => x.Transform == headParent) ? Cache(headParent) : null;
         leftShoulder = Cache(avatar.LeftShoulder);
         rightShoulder = Cache(avatar.RightShoulder);
 
         // Cache limbs and fingers too, so every posed bone is restored afterwards.
-        Cache(b.leftThigh); Cache(b.leftCalf); Cache(b.leftFoot);
-        Cache(b.rightThigh); Cache(b.rightCalf); Cache(b.rightFoot);
-        Cache(b.leftUpperArm); Cache(b.leftForearm); Cache(b.leftHand);
-        Cache(b.rightUpperArm); Cache(b.rightForearm); Cache(b.rightHand);
+        Cache(references.leftThigh); Cache(references.leftCalf); Cache(references.leftFoot);
+        Cache(references.rightThigh); Cache(references.rightCalf); Cache(references.rightFoot);
+        Cache(references.leftUpperArm); Cache(references.leftForearm); Cache(references.leftHand);
+        Cache(references.rightUpperArm); Cache(references.rightForearm); Cache(references.rightHand);
         var fingerList = new List<FingerState>(32);
-        CaptureFingers(b.leftHand, Cache, fingerList);
-        CaptureFingers(b.rightHand, Cache, fingerList);
+        CaptureFingers(references.leftHand, Cache, fingerList);
+        CaptureFingers(references.rightHand, Cache, fingerList);
         fingers = fingerList.ToArray();
         bones = saved.Values.ToArray();
         bindFallbackCount = fallbackCount;
@@ -148,8 +148,8 @@ internal sealed class BikeRiderAnimation
         foreach (var bone in bones) bone.ResetToRest();
         skinRestTorsoPitch = TorsoPitch(avatar.transform);
 
-        var hipAxis = b.leftThigh != null && b.rightThigh != null
-            ? b.rightThigh.position - b.leftThigh.position : avatar.transform.right;
+        var hipAxis = references.leftThigh != null && references.rightThigh != null
+            ? references.rightThigh.position - references.leftThigh.position : avatar.transform.right;
         var shoulderAxis = leftShoulder != null && rightShoulder != null
             ? rightShoulder.Transform.position - leftShoulder.Transform.position : hipAxis;
         if (pelvis != null && spine.Length != 0)
@@ -174,8 +174,8 @@ internal sealed class BikeRiderAnimation
         neck?.KeepAlignedRest(); head?.KeepAlignedRest();
         foreach (var bone in bones) bone.Calibrate(avatar.transform);
 
-        leftFootRest = b.leftFoot != null ? Quaternion.Inverse(avatar.transform.rotation) * b.leftFoot.rotation : Quaternion.identity;
-        rightFootRest = b.rightFoot != null ? Quaternion.Inverse(avatar.transform.rotation) * b.rightFoot.rotation : Quaternion.identity;
+        leftFootRest = references.leftFoot != null ? Quaternion.Inverse(avatar.transform.rotation) * references.leftFoot.rotation : Quaternion.identity;
+        rightFootRest = references.rightFoot != null ? Quaternion.Inverse(avatar.transform.rotation) * references.rightFoot.rotation : Quaternion.identity;
         foreach (var bone in bones) bone.Restore();
 
         previousSpineWeight = ik.solvers.spine.IKPositionWeight;
@@ -190,14 +190,14 @@ internal sealed class BikeRiderAnimation
     public void TryActivate()
     {
         if (IsActive || restored) return;
-        var a = animation != null ? animation._animator : null;
-        if (a == null || !a.isInitialized) return;
-        animator = a;
-        originalController = a.runtimeAnimatorController;
-        previousAnimatorEnabled = a.enabled;
-        previousRootMotion = a.applyRootMotion;
-        a.applyRootMotion = false;
-        a.enabled = false;
+        var found = animation != null ? animation._animator : null;
+        if (found == null || !found.isInitialized) return;
+        animator = found;
+        originalController = found.runtimeAnimatorController;
+        previousAnimatorEnabled = found.enabled;
+        previousRootMotion = found.applyRootMotion;
+        found.applyRootMotion = false;
+        found.enabled = false;
 
         var look = avatar.LookController;
         if (look != null)
@@ -236,8 +236,8 @@ internal sealed class BikeRiderAnimation
         speedInitialized = true;
 
         smoothedSpeed = BikeRiderMotion.Smooth(smoothedSpeed, forward, 7f, deltaTime);
-        float steerDelta = steeringWheel != null ? steeringWheel.steerAngle : vehicle.CurrentSteerAngle;
-        smoothedSteer = BikeRiderMotion.Smooth(smoothedSteer, steerDelta / 32f, 10f, deltaTime);
+        float steerAngle = steeringWheel != null ? steeringWheel.steerAngle : vehicle.CurrentSteerAngle;
+        smoothedSteer = BikeRiderMotion.Smooth(smoothedSteer, steerAngle / 32f, 10f, deltaTime);
         smoothedAcceleration = BikeRiderMotion.Smooth(smoothedAcceleration, System.Math.Clamp(acceleration, -12f, 12f),
             5f, deltaTime);
         smoothedVertical = BikeRiderMotion.Smooth(smoothedVertical, vertical, 6f, deltaTime);
@@ -247,7 +247,7 @@ internal sealed class BikeRiderAnimation
         // Ease the finger grip in over 0.2 s.
         mountBlend = System.Math.Min(1f, mountBlend + deltaTime / 0.2f);
         // The modulo keeps the accumulated phase from drifting in float precision.
-        phase = (phase + deltaTime * (4f + System.MathF.Abs(smoothedSpeed) * 0.32f)) % 6.2831855f;
+        phase = (phase + deltaTime * (4f + System.MathF.Abs(smoothedSpeed) * 0.32f)) % System.MathF.Tau;
         var p = BikeRiderMotion.Calculate(profile, smoothedSpeed, smoothedSteer, smoothedAcceleration, smoothedVertical, phase, 1f,
             smoothedRiderLean);
 
@@ -436,10 +436,10 @@ internal sealed class BikeRiderAnimation
     {
         var worldBind = new Dictionary<System.IntPtr, Matrix4x4>();
         var transforms = new Dictionary<System.IntPtr, Transform>();
-        foreach (var sm in avatar.GetComponentsInChildren<SkinnedMeshRenderer>(true))
+        foreach (var skin in avatar.GetComponentsInChildren<SkinnedMeshRenderer>(true))
         {
-            var mesh = sm.sharedMesh;
-            var skinned = sm.bones;
+            var mesh = skin.sharedMesh;
+            var skinned = skin.bones;
             if (mesh == null || skinned == null || skinned.Length < 8) continue;
             Il2CppStructArray<Matrix4x4> binds;
             try { binds = mesh.bindposes; }
@@ -450,7 +450,7 @@ internal sealed class BikeRiderAnimation
                 continue;
             }
             if (binds == null || binds.Length != skinned.Length) continue;
-            var meshToWorld = sm.transform.localToWorldMatrix;
+            var meshToWorld = skin.transform.localToWorldMatrix;
             for (int i = 0; i < skinned.Length; i++)
             {
                 var bone = skinned[i];

@@ -22,19 +22,19 @@ internal static class BikeRiderPose
     private static readonly Dictionary<int, RiderVisibility> VisibleRiders = new Dictionary<int, RiderVisibility>();
     private static readonly HashSet<int> PresentRiders = new HashSet<int>();
     private static readonly List<int> RemovalScratch = new List<int>();
-    public static void Initialize(HarmonyLib.Harmony harmony)
+    public static void Initialize(Harmony harmony)
     {
         if (initialized) return;
         harmony.Patch(AccessTools.Method(typeof(AvatarAnimation), nameof(AvatarAnimation.LateUpdate)),
-            postfix: new HarmonyLib.HarmonyMethod(typeof(BikeRiderPose), nameof(AfterAvatarLateUpdate)));
+            postfix: new HarmonyMethod(typeof(BikeRiderPose), nameof(AfterAvatarLateUpdate)));
         harmony.Patch(AccessTools.Method(typeof(AvatarAnimation), nameof(AvatarAnimation.RefreshAnimatorActive)),
-            prefix: new HarmonyLib.HarmonyMethod(typeof(BikeRiderPose), nameof(BeforeAnimatorRefresh)));
+            prefix: new HarmonyMethod(typeof(BikeRiderPose), nameof(BeforeAnimatorRefresh)));
         harmony.Patch(AccessTools.Method(typeof(SolverManager), nameof(SolverManager.LateUpdate)),
-            prefix: new HarmonyLib.HarmonyMethod(typeof(BikeRiderPose), nameof(BeforeSolverLateUpdate)));
+            prefix: new HarmonyMethod(typeof(BikeRiderPose), nameof(BeforeSolverLateUpdate)));
         harmony.Patch(AccessTools.Method(typeof(Player), nameof(Player.ExitVehicle)),
-            prefix: new HarmonyLib.HarmonyMethod(typeof(BikeRiderPose), nameof(BeforeExitVehicle)));
+            prefix: new HarmonyMethod(typeof(BikeRiderPose), nameof(BeforeExitVehicle)));
         harmony.Patch(AccessTools.Method(typeof(Player), nameof(Player.EnterVehicle)),
-            postfix: new HarmonyLib.HarmonyMethod(typeof(BikeRiderPose), nameof(AfterEnterVehicle)));
+            postfix: new HarmonyMethod(typeof(BikeRiderPose), nameof(AfterEnterVehicle)));
         initialized = true;
     }
     public static void Update(LandVehicle vehicle, BikeSpec spec, Transform visualRoot)
