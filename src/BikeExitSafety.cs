@@ -103,9 +103,9 @@ internal static class BikeExitSafety
             var shape = mount?.Shape ?? GetShape(__instance);
             var upright = Upright(exitPoint is not null ? exitPoint.rotation : bike.transform.rotation);
             var center = bike.transform.position;
-            var right = Vector3.ProjectOnPlane(bike.transform.forward, Vector3.up).normalized;
-            if (right.sqrMagnitude < 0.5f) right = upright * Vector3.forward;
-            var side = Vector3.Cross(Vector3.up, right).normalized;
+            var forward = Vector3.ProjectOnPlane(bike.transform.forward, Vector3.up).normalized;
+            if (forward.sqrMagnitude < 0.5f) forward = upright * Vector3.forward;
+            var side = Vector3.Cross(Vector3.up, forward).normalized;
             var candidates = new List<Vector3>();
             if (exitPoint is not null)
             {
@@ -117,12 +117,12 @@ internal static class BikeExitSafety
             {
                 candidates.Add(center + side * distance);
                 candidates.Add(center - side * distance);
-                candidates.Add(center + right * distance);
-                candidates.Add(center - right * distance);
-                candidates.Add(center + (side + right).normalized * distance);
-                candidates.Add(center + (side - right).normalized * distance);
-                candidates.Add(center + (-side + right).normalized * distance);
-                candidates.Add(center - (side + right).normalized * distance);
+                candidates.Add(center + forward * distance);
+                candidates.Add(center - forward * distance);
+                candidates.Add(center + (side + forward).normalized * distance);
+                candidates.Add(center + (side - forward).normalized * distance);
+                candidates.Add(center + (-side + forward).normalized * distance);
+                candidates.Add(center - (side + forward).normalized * distance);
             }
             Vector3? verified = null;
             foreach (var candidate in candidates)

@@ -673,7 +673,7 @@ internal static class BikeVisuals
         Color32 background = new(22, 28, 34, 255);
         Color32 panel = new(30, 38, 45, 255);
         Color32 accent = spec.Color;
-        Color32 wheelRubber = new(173, 191, 202, 255);
+        Color32 metal = new(173, 191, 202, 255);
         Color32 frameDark = new(10, 14, 18, 255);
         Color32 light = new(226, 235, 235, 255);
         FillRect(pixels, 0, 0, IconSize, IconSize, background);
@@ -686,8 +686,8 @@ internal static class BikeVisuals
         int frontX = spec.IsMotorcycle ? 149 : 146;
         int centerY = 64;
         int radius = spec.IsMotorcycle ? 27 : 26;
-        IconWheel(pixels, rearX, centerY, radius, spec, panel, frameDark, wheelRubber);
-        IconWheel(pixels, frontX, centerY, radius, spec, panel, frameDark, wheelRubber);
+        IconWheel(pixels, rearX, centerY, radius, spec, panel, frameDark, metal);
+        IconWheel(pixels, frontX, centerY, radius, spec, panel, frameDark, metal);
 
         if (!spec.IsMotorcycle)
         {
@@ -699,13 +699,13 @@ internal static class BikeVisuals
             Line(pixels, seatX, seatY, bottomX, bottomY, 4, accent);
             Line(pixels, bottomX, bottomY, pedalX, pedalY, 4, accent);
             Line(pixels, pedalX, pedalY, seatX, seatY, 5, accent);
-            Line(pixels, pedalX, pedalY, frontX, centerY, spec.IsOffroad ? 5 : 3, wheelRubber);
-            Line(pixels, bottomX, bottomY, 72, 132, 3, wheelRubber);
+            Line(pixels, pedalX, pedalY, frontX, centerY, spec.IsOffroad ? 5 : 3, metal);
+            Line(pixels, bottomX, bottomY, 72, 132, 3, metal);
             Line(pixels, 62, 134, 83, 134, 5, frameDark);
-            Line(pixels, pedalX, pedalY, 125, 133, 3, wheelRubber);
+            Line(pixels, pedalX, pedalY, 125, 133, 3, metal);
             if (spec.IsOffroad)
             {
-                Line(pixels, 114, 136, 140, 136, 4, wheelRubber);
+                Line(pixels, 114, 136, 140, 136, 4, metal);
                 Line(pixels, 133, 136, 145, 133, 5, frameDark);
                 Line(pixels, 108, 87, 127, 116, 6, frameDark);
             }
@@ -715,31 +715,31 @@ internal static class BikeVisuals
                 Line(pixels, 142, 133, 150, 124, 3, frameDark);
                 Line(pixels, 150, 124, 144, 115, 3, frameDark);
                 Line(pixels, 144, 115, 133, 115, 3, frameDark);
-                Line(pixels, 99, 88, 91, 107, 6, wheelRubber);
+                Line(pixels, 99, 88, 91, 107, 6, metal);
             }
-            Ring(pixels, seatX, seatY, 10, 2, wheelRubber);
-            Line(pixels, seatX, seatY, 92, 54, 3, wheelRubber);
+            Ring(pixels, seatX, seatY, 10, 2, metal);
+            Line(pixels, seatX, seatY, 92, 54, 3, metal);
             Line(pixels, 88, 54, 99, 54, 3, frameDark);
-            Line(pixels, rearX, centerY + 5, seatX, seatY + 9, 1, wheelRubber);
-            Line(pixels, rearX, centerY - 5, seatX, seatY - 9, 1, wheelRubber);
+            Line(pixels, rearX, centerY + 5, seatX, seatY + 9, 1, metal);
+            Line(pixels, rearX, centerY - 5, seatX, seatY - 9, 1, metal);
         }
         else
         {
-            Line(pixels, rearX, centerY, 85, 79, 6, wheelRubber);
+            Line(pixels, rearX, centerY, 85, 79, 6, metal);
             Line(pixels, 84, 79, 116, 127, 5, accent);
-            Line(pixels, 114, 129, frontX, centerY, 6, wheelRubber);
-            Line(pixels, 73, 113, 108, 126, 5, wheelRubber);
-            FillRect(pixels, 77, 75, 30, 28, wheelRubber);
+            Line(pixels, 114, 129, frontX, centerY, 6, metal);
+            Line(pixels, 73, 113, 108, 126, 5, metal);
+            FillRect(pixels, 77, 75, 30, 28, metal);
             Circle(pixels, 83, 75, 13, frameDark);
-            Ring(pixels, 83, 75, 10, 2, wheelRubber);
+            Ring(pixels, 83, 75, 10, 2, metal);
             for (int index = 0; index < 5; index++)
                 Line(pixels, 81, 82 + index * 4, 106, 82 + index * 4, 1, frameDark);
             Ellipse(pixels, 103, 122, spec.IsOffroad ? 19 : 24, 15, accent);
             Line(pixels, 57, spec.IsOffroad ? 128 : 124, 86, 120, 8, frameDark);
-            Line(pixels, 115, 132, 126, 143, 4, wheelRubber);
+            Line(pixels, 115, 132, 126, 143, 4, metal);
             Line(pixels, 116, 143, 138, 143, 5, frameDark);
-            Line(pixels, 106, 90, 111, 68, 4, wheelRubber);
-            Line(pixels, 111, 68, 59, spec.IsOffroad ? 107 : 77, 5, wheelRubber);
+            Line(pixels, 106, 90, 111, 68, 4, metal);
+            Line(pixels, 111, 68, 59, spec.IsOffroad ? 107 : 77, 5, metal);
             Line(pixels, 57, spec.IsOffroad ? 107 : 77, 37, spec.IsOffroad ? 114 : 84, 8, frameDark);
             if (spec.IsOffroad)
             {
@@ -760,7 +760,7 @@ internal static class BikeVisuals
                 Line(pixels, 131, 96, 159, 92, 4, accent);
                 Line(pixels, 116, 109, 128, 103, 3, frameDark);
             }
-            Line(pixels, 77, 75, 77, 63, 3, wheelRubber);
+            Line(pixels, 77, 75, 77, 63, 3, metal);
             Line(pixels, 71, 63, 84, 63, 3, frameDark);
             FillRect(pixels, 29, 121, 7, 4, new Color32(229, 57, 51, 255));
         }

@@ -481,12 +481,12 @@ internal static class MotorcycleGeometry
         // Twin exhaust pipes running back past the rear axle.
         for (int side = 0; side < 2; side++)
         {
-            float sx = .295f + side * .100f, sy = .180f + side * .025f;
-            b.Tube(chrome, Surface.Brushed, new(.093f,.69f,side == 0 ? .11f : -.115f), new(sy,.49f,side == 0 ? .24f : -.23f), .025f, 14);
-            b.Tube(chrome, Surface.Brushed, new(sy,.49f,side == 0 ? .24f : -.23f), new(sy,sx,-.180f), .028f, 14);
-            b.Tube(chrome, Surface.Brushed, new(sy,sx,-.180f), new(sy,sx,-.45f), .030f, 14);
-            b.Cylinder(chrome, Surface.Brushed, new(sy,sx,-.43f), new(sy,sx,-.95f), .041f, 18);
-            b.Cylinder(chrome, Surface.Dark, new(sy,sx,-.952f), new(sy,sx,-.962f), .029f, 18);
+            float sy = .295f + side * .100f, sx = .180f + side * .025f;
+            b.Tube(chrome, Surface.Brushed, new(.093f,.69f,side == 0 ? .11f : -.115f), new(sx,.49f,side == 0 ? .24f : -.23f), .025f, 14);
+            b.Tube(chrome, Surface.Brushed, new(sx,.49f,side == 0 ? .24f : -.23f), new(sx,sy,-.180f), .028f, 14);
+            b.Tube(chrome, Surface.Brushed, new(sx,sy,-.180f), new(sx,sy,-.45f), .030f, 14);
+            b.Cylinder(chrome, Surface.Brushed, new(sx,sy,-.43f), new(sx,sy,-.95f), .041f, 18);
+            b.Cylinder(chrome, Surface.Dark, new(sx,sy,-.952f), new(sx,sy,-.962f), .029f, 18);
         }
         // Headlight nacelle and raised gauge.
         b.Cylinder(forks, Surface.Brushed, new(0,1.002f,.42f), new(0,1.002f,.566f), .094f, 28);
