@@ -127,8 +127,7 @@ internal static partial class BikeFuelCompatibility
             Transform door = vehicle.transform.Find("FuelDoor");
             if (door == null)
             {
-                var go = new GameObject("FuelDoor");
-                door = go.transform;
+                door = new GameObject("FuelDoor").transform;
                 door.SetParent(vehicle.transform, false);
             }
             door.gameObject.layer = vehicle.intObj != null ? vehicle.intObj.gameObject.layer : vehicle.gameObject.layer;
@@ -208,9 +207,8 @@ internal static partial class BikeFuelCompatibility
 
             // The fuel mod's throttle prefix is skipped for configured
             // motorcycles, which always keep their throttle.
-            Type landVehicleType = typeof(LandVehicle);
             MethodInfo applyThrottle = assembly.GetType("S1FuelMod.Integrations.HarmonyPatches", true)!
-                .GetMethod("LandVehicle_ApplyThrottle_Prefix", BindingFlags.Public | BindingFlags.Static, null, new[] { landVehicleType }, null)
+                .GetMethod("LandVehicle_ApplyThrottle_Prefix", BindingFlags.Public | BindingFlags.Static, null, new[] { typeof(LandVehicle) }, null)
                 ?? throw new MissingMethodException("S1FuelMod.Integrations.HarmonyPatches", "LandVehicle_ApplyThrottle_Prefix");
             if (applyThrottle.ReturnType != typeof(bool)) throw new InvalidOperationException("Unknown S1FuelMod throttle prefix shape.");
 

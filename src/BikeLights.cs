@@ -61,9 +61,9 @@ internal static class BikeLights
             var filter = renderer.GetComponent<MeshFilter>();
             var material = renderer.sharedMaterial;
             if (filter == null || filter.sharedMesh == null || material == null) continue;
-            var il2Cpp = filter.sharedMesh.vertices;
-            var vertices = new Vector3[il2Cpp.Length];
-            for (int i = 0; i < il2Cpp.Length; i++) vertices[i] = new(il2Cpp[i].x, il2Cpp[i].y, il2Cpp[i].z);
+            var meshVertices = filter.sharedMesh.vertices;
+            var vertices = new Vector3[meshVertices.Length];
+            for (int i = 0; i < meshVertices.Length; i++) vertices[i] = new(meshVertices[i].x, meshVertices[i].y, meshVertices[i].z);
             found.Add(new()
             {
                 Renderer = renderer,

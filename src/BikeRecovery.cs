@@ -304,8 +304,8 @@ internal static class BikeRecovery
         if (forward.sqrMagnitude < 0.5f) forward = Vector3.forward;
         Vector3 right = Vector3.Cross(Vector3.up, forward).normalized;
         Quaternion level = Quaternion.LookRotation(forward, Vector3.up);
-        Vector3 selected = bike.transform.position;
-        if (!Finite(selected)) return false;
+        Vector3 origin = bike.transform.position;
+        if (!Finite(origin)) return false;
         Vector3[] offsets = {
             Vector3.zero, right * 1.1f, -right * 1.1f, forward * 1.4f, -forward * 1.4f,
             right * 2.0f, -right * 2.0f, forward * 2.5f, -forward * 2.5f,
@@ -314,14 +314,14 @@ internal static class BikeRecovery
 
         foreach (Vector3 offset in offsets)
         {
-            Vector3 c = selected + offset;
-            if (!FindGround(bike, c, out Vector3 center) || !FindGround(bike, c + forward * (spec.Wheelbase * 0.5f), out Vector3 front)
-                || !FindGround(bike, c - forward * (spec.Wheelbase * 0.5f), out Vector3 rear)) continue;
+            Vector3 candidate = origin + offset;
+            if (!FindGround(bike, candidate, out Vector3 center) || !FindGround(bike, candidate + forward * (spec.Wheelbase * 0.5f), out Vector3 front)
+                || !FindGround(bike, candidate - forward * (spec.Wheelbase * 0.5f), out Vector3 rear)) continue;
             float highest = Mathf.Max(center.y, Mathf.Max(front.y, rear.y));
             float lowest = Mathf.Min(center.y, Mathf.Min(front.y, rear.y));
             if (highest - lowest > 0.45f) continue;
 
-            Vector3 position = c;
+            Vector3 position = candidate;
             position.y = highest + 0.12f;
             if (!Clear(bike, position, level, spec)) continue;
             bike.Rb.velocity = Vector3.zero;

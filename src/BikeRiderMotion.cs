@@ -31,7 +31,7 @@ internal static class BikeRiderMotion {
 
     /// <summary>Smooths the rider lean command, keeping it within [-1, 1].</summary>
     public static float SmoothLean(float current, float target, float deltaTime) =>
-        (float)Math.Clamp(Smooth(Math.Clamp(Finite(current), -1f, 1f),
+        Math.Clamp(Smooth(Math.Clamp(Finite(current), -1f, 1f),
             Math.Clamp(Finite(target), -1f, 1f), 10f, deltaTime), -1f, 1f);
 
     // Separate backward / forward upper-body lean envelopes. `riderLean` is a clamped [-1, 1]

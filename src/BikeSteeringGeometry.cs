@@ -17,8 +17,8 @@ internal static class BikeSteeringGeometry
         return Vector3.Normalize(raw);
     }
 
-    // Convert the visible handlebar's yaw around its inclined head axis into
-    // the equivalent rotation around the model's vertical axis.
+    // Convert the wheel's yaw around the model's vertical axis into the
+    // equivalent rotation of the visible handlebar around its inclined head axis.
     public static float MechanicalAngleDegrees(float wheelYaw, float axisY)
     {
         if (!float.IsFinite(wheelYaw) || !float.IsFinite(axisY) || axisY < 0.1f) return 0f;

@@ -145,7 +145,7 @@ internal static class CustomMotorcycleVisuals
 
         var material = new Material(shader)
         {
-            name = surface == MotorcycleGeometry.Surface.Paint ? "BikePackCustomPaint" : "BikePackCustom_" + surface,
+            name = surface == MotorcycleGeometry.Surface.Paint ? BikePaint.PaintMaterialName : "BikePackCustom_" + surface,
             hideFlags = HideFlags.HideAndDontSave,
         };
 

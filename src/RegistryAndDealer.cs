@@ -636,11 +636,11 @@ namespace ScheduleIBikePack
                     return false;
                 }
                 AddListings(__instance.Salesman);
-                var selected = __instance.Salesman.Listings.GetEnumerator();
-                while (selected.MoveNext())
-                    if (selected.Current != null && selected.Current.vehicleCode == spec.Id)
+                var listings = __instance.Salesman.Listings.GetEnumerator();
+                while (listings.MoveNext())
+                    if (listings.Current != null && listings.Current.vehicleCode == spec.Id)
                     {
-                        __instance.selectedVehicle = selected.Current;
+                        __instance.selectedVehicle = listings.Current;
                         completedPayments.Remove(__instance.GetInstanceID());
                         MelonLogger.Msg($"Bike Pack selected {spec.Id}, catalog price={spec.Price:N0}.");
                         return false;
